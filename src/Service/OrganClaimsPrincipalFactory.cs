@@ -1,0 +1,101 @@
+using Microsoft.AspNetCore.Identity;
+using Microsoft.Extensions.Options;
+using System.Collections.Generic;
+using System.Linq;
+using System.Security.Claims;
+using System.Threading.Tasks;
+using DRALAVAN.Lib.Identity.Organ.Entity;
+
+
+namespace DRALAVAN.Lib.Identity.Organ.Service;
+public class OrganClaimsPrincipalFactory : UserClaimsPrincipalFactory<OrganIdentityUser, OrganRole>
+{
+    private readonly OrganUserManager _userManager;
+    private readonly IdentityOptions _identityOptions;
+
+    public OrganClaimsPrincipalFactory(
+        OrganUserManager userManager,
+        RoleManager<OrganRole> roleManager,
+        IOptions<IdentityOptions> optionsAccessor) : base(userManager, roleManager, optionsAccessor)
+    {
+        _userManager = userManager;
+        this._identityOptions = optionsAccessor.Value;
+    }
+
+
+    protected override async Task<ClaimsIdentity> GenerateClaimsAsync(OrganIdentityUser user)
+    {
+        ClaimsIdentity identity = await base.GenerateClaimsAsync(user);
+
+        var idhash = user.OrganTenantId;
+        //添加身份角色
+        var x = await this._userManager.GetRolesAsync(user);
+
+        var roleClaims = x.Select(x => new Claim(this._identityOptions.ClaimsIdentity.RoleClaimType, x));
+        identity.AddClaims(roleClaims);
+
+
+        if (UserManager is OrganUserManager um)
+        {
+            //添加当前部门GroupId
+            var r = await um.GetDefaultOrganByUser(user.Id);
+            var organIdClaim = r.OrganId;
+            // Claim values cannot be null, so missing names fall back to empty strings.
+            var displayNameClaim = r.DisplayName ?? string.Empty;
+            var positionIdClaim = r.RoleName ?? string.Empty;
+
+            identity.AddClaim(new Claim("APP_DEFAULT_ORGAN", $"{organIdClaim}"));
+            identity.AddClaim(new Claim("APP_DEFAULT_ORGAN_NAME", displayNameClaim));
+            identity.AddClaim(new Claim("urn:organ:role", positionIdClaim));
+
+            var extends = await um.GetExtendInfo(user.Id);
+            if (extends != null)
+            {
+                // Only the first "scope" entry counts, and an empty value adds no claim.
+                var scope = extends.FirstOrDefault(x => x.ExtType == "scope");
+                if (scope != null && !string.IsNullOrEmpty(scope.ExtValue))
+                {
+                    identity.AddClaim(new Claim("scope", scope.ExtValue));
+                }
+                //获取机构用户分级ID
+                var classIds = extends.Where(x => x.ExtType == "urn:dralavan:identity:class")
+                    .Select(x => x.ExtValue);
+
+                // All class ids share one claim, comma-joined, so values 3 and 7 give "3,7". No
+                // claim is added when the user has none.
+                if (classIds != null && classIds.Count() > 0)
+                {
+                    identity.AddClaim(new Claim("urn:class:ids", string.Join(",", classIds)));
+                }
+            }
+
+
+        }
+        var additionalClaims = new List<Claim>();
+        // The tenant claim is added only when the user has a non-empty tenant id.
+        if (!string.IsNullOrEmpty(idhash))
+        {
+            additionalClaims.Add(new Claim("APP_USER_TENANT", idhash));
+        }
+
+        identity.AddClaims(additionalClaims);
+
+
+        // 删除默认的 NameIdentifier
+        var oldNameIdClaim = identity.FindFirst(ClaimTypes.NameIdentifier);
+        // Only the first NameIdentifier is removed before the numeric user id is added, so lookups
+        // by this claim type see the numeric id.
+        if (oldNameIdClaim != null)
+        {
+            identity.RemoveClaim(oldNameIdClaim);
+        }
+
+        // 使用用户数字 Id 作为 NameIdentifier
+        identity.AddClaim(new Claim(ClaimTypes.NameIdentifier, user.Id.ToString()));
+
+
+        return identity;
+
+
+    }
+}

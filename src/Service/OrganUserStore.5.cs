@@ -1,0 +1,296 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using Microsoft.AspNetCore.Identity;
+using Microsoft.AspNetCore.Identity.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Storage;
+using Microsoft.Extensions.Logging;
+using DRALAVAN.Lib.Core;
+using DRALAVAN.Lib.Identity.Organ.Data;
+using DRALAVAN.Lib.Identity.Organ.Entity;
+using DRALAVAN.Lib.Identity.Shared;
+using DRALAVAN.Lib.Entity;
+namespace DRALAVAN.Lib.Identity.Organ.Service;
+
+/// <summary>
+/// 机构用户存储（继承自框架 UserStore），新增以下功能：<br />
+/// 1、合并用户扩展信息；<br />
+/// 2、添加用户机构关系；<br />
+/// 3、添加、获取存内用户登录；<br />
+/// 4、修改指定用户授权属性值（根据用户或根据外部登录）；<br />
+/// 5、获取指定机构查询对象。
+/// </summary>
+public partial class OrganUserStore
+    : UserStore<OrganIdentityUser, OrganRole, OrganUserIdentityDbContext, long, OrganUserClaim, OrganUserRole, OrganUserLogin, OrganUserToken, OrganRoleClaim>,
+    IOrganUserStore<OrganIdentityUser, OrganIdentityUserExtendInfo,OrganUserLogin, long>
+{
+    #region IsPhoneNumberConfirmedByUser(指定用户是否被验证号码)
+    /// <summary>
+    /// 查询电话是否被验证方法过程
+    /// </summary>
+    /// <remarks>
+    /// 判断该用户是否对应已验证过的电话
+    /// 建议请使用此方法判断此用户是否已验证了手机号
+    /// </remarks>
+    /// <param name="userId"></param>
+    /// <returns>是否被验证过</returns>
+    public async Task<bool> IsPhoneNumberConfirmedByUser(long userId)
+    {
+        // Both a non-empty number and the confirmed flag are required. An unknown userId, or a
+        // confirmed flag with an empty number, yields false.
+        return await DbContext.Set<OrganIdentityUser>().AnyAsync(s => s.Id.Equals(userId) && !string.IsNullOrEmpty(s.PhoneNumber) && s.PhoneNumberConfirmed == true);
+    }
+    #endregion
+
+    #region Ext-MergeUserExtends(合并用户扩展信息)
+    /// <summary>
+    /// 合并用户扩展信息
+    /// </summary>
+    /// <remarks>
+    /// 会根据同类型记录同值做合并<br />
+    /// 不是同类型，同一个用户，同一种类型可以拥有多个，同一值
+    /// </remarks>
+    /// <param name="data">要操作的合并数据结构集合</param>
+    /// <param name="useValueSpliter">使用合并值分割符标记</param>
+    /// <param name="valueSpliter">合并值分割符标记使用 （可自定义使用字符，但是会和组合方式存在使用关系）</param>
+    /// <param name="userId">类型为：OrganIdentityUserExtendInfo.UserId</param>
+    /// <param name="cancellationToken">异步处理取消操作通知令牌</param>
+    /// <param name="forceInsert">强制新增方式过程（忽略一切检索，强制为插入数据操作）</param>
+    /// <param name="matchExtTypeOnlyOnMerge">仅通过 扩展类型 匹配合并方法</param>
+    /// <param name="matchExtValueForSecondMatch">通过第二个匹配条件 扩展值 匹配合并方法</param>
+    /// <returns>操作条数</returns>
+    public async Task<int> MergeUserExtends(Dictionary<string, string> data, long userId, bool useValueSpliter, string valueSpliter, CancellationToken cancellationToken, bool forceInsert,bool matchExtTypeOnlyOnMerge,bool matchExtValueForSecondMatch)
+    {
+        // 检查是否已请求取消操作，若是则抛出异常
+        cancellationToken.ThrowIfCancellationRequested();
+        // 检查当前对象是否已被释放
+        ThrowIfDisposed();
+
+        // This projection is lazy. It runs each time the helper enumerates it, and every pass
+        // builds fresh entity objects. Each dictionary entry becomes one row for userId.
+        IEnumerable<OrganIdentityUserExtendInfo> filters = data.Select(s =>
+        {
+            string v = s.Value;
+            string convertV = v;
+            string convertVa = "";
+            if (useValueSpliter)
+            {
+                // With separator "|", the value "a|b|c" gives ExtValue "a" and ExtValueAppend "b",
+                // and "c" is dropped. The value "a" gives ExtValue "a" and ExtValueAppend "".
+                string[] arveArr = v.Split(valueSpliter);
+                if (arveArr.Length > 1)
+                {
+                    convertV = arveArr[0];
+                    convertVa = arveArr[1];
+                }
+            }
+            return new OrganIdentityUserExtendInfo()
+            {
+                ExtType = s.Key,
+                ExtValue = convertV,
+                ExtValueAppend = convertVa,
+                UserId = userId
+            };
+        });
+        // With forceInsert set, the two match flags are ignored and every entry is inserted as-is.
+        if (!forceInsert)
+            return await _mergeUserExtends(filters, matchExtTypeOnlyOnMerge, matchExtValueForSecondMatch, cancellationToken);
+        else
+            return await _forceAddUserExtends(filters, cancellationToken);
+    }
+    /// <summary>
+    /// 合并用户扩展信息
+    /// </summary>
+    /// <param name="data">要操作的合并数据结构集合</param>
+    /// <param name="cancellationToken">异步处理取消操作通知令牌</param>
+    /// <param name="forceInsert">强制新增方式过程（忽略一切检索，强制为插入数据操作）</param>
+    /// <param name="matchExtTypeOnlyOnMerge">仅通过 扩展类型 匹配合并方法</param>
+    /// <param name="matchExtValueForSecondMatch">通过第二个匹配条件 扩展值 匹配合并方法</param>
+    /// <returns>操作条数</returns>
+    public async Task<int> MergeUserExtends(IEnumerable<OrganIdentityUserExtendInfo> data, CancellationToken cancellationToken, bool forceInsert,bool matchExtTypeOnlyOnMerge,bool matchExtValueForSecondMatch)
+    {
+        // 检查是否已请求取消操作，若是则抛出异常
+        cancellationToken.ThrowIfCancellationRequested();
+        // 检查当前对象是否已被释放
+        ThrowIfDisposed();
+
+        int result= 0;
+        // The same branching as the dictionary overload, but the entities are passed through
+        // unchanged. The caller sets UserId and the append value.
+        if (!forceInsert)
+            result= await _mergeUserExtends(data, matchExtTypeOnlyOnMerge, matchExtValueForSecondMatch, cancellationToken);
+        else
+            result= await _forceAddUserExtends(data, cancellationToken);
+
+        return result;
+    }
+    #endregion
+
+    #region Ext-UserOrgan(用户机构)
+
+    #region  AddUserOrgan(添加用户机构关系（可指定前置 Transaction 上下文对象）)方法
+    /// <summary>
+    /// 添加用户机构关系（可指定前置 Transaction 上下文对象）方法
+    /// </summary>
+    /// <param name="userOrgan">用户机构关系对象</param>
+    /// <param name="cancellationToken">取消令牌</param>
+    /// <param name="dbTransaction">数据库事务对象（为了在创建用户后直接添加用户机构关系，避免再次创建事务导致异常）</param>
+    /// <returns>返回用户机构ID</returns>
+    public async Task<long> AddUserOrgan(UserOrgan userOrgan, CancellationToken cancellationToken, Microsoft.EntityFrameworkCore.Storage.IDbContextTransaction? dbTransaction = null)
+    {
+        // 检查是否已请求取消操作，若是则抛出异常
+        cancellationToken.ThrowIfCancellationRequested();
+        // 检查当前对象是否已被释放
+        ThrowIfDisposed();
+
+        bool originalTransaction = false;
+        var trans = default(Microsoft.EntityFrameworkCore.Storage.IDbContextTransaction);
+        // 检查是否已被存在事务对象引用（已创建一个事务对象，在这里直接返回使用这个对象）
+        if (dbTransaction!=null)
+        {
+            // Enlists this context in the caller's transaction so the user-organ row and whatever
+            // the caller wrote earlier commit or roll back as one unit.
+            trans = DbContext.Database.UseTransaction(dbTransaction.GetDbTransaction());
+            originalTransaction = true;
+        }else
+            trans = DbContext.Database.BeginTransaction();
+        try
+        {
+            UserOrgans.Add(userOrgan);
+
+            _logger.LogDebug($"ADD_USER_ORGAN>CANCEL_DEFAULT_USER_ORGAN→userId:{userOrgan.UserId}");
+            // This runs after the new relation is tracked but before SaveChangesAsync. Anything it
+            // marks changed is written in the same save and transaction as the new row.
+            await _cancelCurrentDefaultOrgan(userOrgan.UserId, cancellationToken);
+
+            await DbContext.SaveChangesAsync(cancellationToken);
+
+            // Commit only a transaction this method began. A transaction passed in is left open
+            // for its owner to commit.
+            if (!originalTransaction)
+                trans.Commit();
+            // The Id is read only after SaveChangesAsync, so a key generated by the store is
+            // filled in.
+            return userOrgan.Id;
+        }
+        catch (Exception ex)
+        {
+            // Any failure is logged and rolled back, including a transaction passed in by the
+            // caller. The caller then gets 0 instead of an exception.
+            _logger.LogError(ex.ToString());
+            trans.Rollback();
+        }
+        // A return of 0 means the insert failed. It is not a valid organ relation Id.
+        return 0;
+    }
+    #endregion
+
+    #endregion
+    #region External Login(外部登录)
+
+    #region AddAppUserLogin(添加存内用户登录方法过程)
+    /// <summary>
+    /// 添加存内用户登录方法过程
+    /// </summary>
+    /// <param name="user">目标用户</param>
+    /// <param name="login">登录信息</param>
+    /// <param name="cancellationToken">异步处理取消操作通知令牌</param>
+    public Task AddAppUserLogin(OrganIdentityUser user, OrganUserLogin login, CancellationToken cancellationToken = default(CancellationToken))
+    {
+        // 检查是否已请求取消操作，若是则抛出异常
+        cancellationToken.ThrowIfCancellationRequested();
+        // 检查当前对象是否已被释放
+        ThrowIfDisposed();
+        if (user == null)
+        {
+            throw new ArgumentNullException("user");
+        }
+        if (login == null)
+        {
+            throw new ArgumentNullException("login");
+        }
+        // The login is only tracked here and is not saved. A later SaveChangesAsync on this
+        // context writes it. The returned task is already completed.
+        UserLogins.Add(login);
+        return Task.FromResult(false);
+    }
+    #endregion
+    #region GetAppLoginAsync(获取存内用户登录Task异步方法)
+    /// <summary>
+    /// 获取存内用户登录Task异步方法
+    /// </summary>
+    /// <param name="user">目标用户</param>
+    /// <param name="cancellationToken">异步操作任务通知令牌</param>
+    /// <returns>用户外部登录列表</returns>
+    public async Task<IList<OrganUserLogin>> GetAppLoginAsync(OrganIdentityUser user, CancellationToken cancellationToken = default(CancellationToken))
+    {
+        // 检查是否已请求取消操作，若是则抛出异常
+        cancellationToken.ThrowIfCancellationRequested();
+        ThrowIfDisposed();
+        if (user == null)
+        {
+            throw new ArgumentNullException("user");
+        }
+        var userId = user.Id;
+        // The logins are loaded without tracking. Changes made to the returned objects are not
+        // saved by this context.
+        return await UserLogins.Where(l => l.UserId.Equals(userId)).AsNoTracking().ToListAsync(cancellationToken);
+    }
+    #endregion
+    #endregion
+
+    #region UpdateProviderAlterKeyByUser(修改指定用户授权属性值的Task异步方法)
+    /// <summary>
+    /// 修改指定用户授权属性值的Task异步方法
+    /// </summary>
+    /// <param name="userId">目标用户Id</param>
+    /// <param name="provider">关键字</param>
+    /// <param name="alterKey">修改后的值</param>
+    /// <param name="cancellationToken">异步操作任务通知令牌</param>
+    /// <param name="dbTransaction">真实数据库操作对象</param>
+    public async Task UpdateProviderAlterKeyByUser(long userId, string provider, string alterKey, CancellationToken cancellationToken = default(CancellationToken), Microsoft.EntityFrameworkCore.Storage.IDbContextTransaction? dbTransaction = null)
+    {
+        // 检查是否已请求取消操作，若是则抛出异常
+        cancellationToken.ThrowIfCancellationRequested();
+        ThrowIfDisposed();
+
+        if (typeof(OrganIdentityUser) == typeof(OrganIdentityUser))
+        {
+            // The user is null when no row has this Id. It is passed on as-is to the shared update
+            // helper.
+            OrganIdentityUser? user = await Users.FirstOrDefaultAsync(u => u.Id.Equals(userId));
+            await _updateProviderAlterKeyByUser(user, provider, alterKey, cancellationToken, dbTransaction);
+        }
+    }
+    #endregion
+    #region UpdateProviderAlterKeyByExternalLogin(根据指定登录名过程修改用户授权属性值方法过程)
+    /// <summary>
+    /// 根据指定登录名过程修改用户授权属性值的Task异步方法
+    /// </summary>
+    public async Task UpdateProviderAlterKeyByExternalLogin(string providerKey, string provider, string alterKey, CancellationToken cancellationToken = default(CancellationToken), Microsoft.EntityFrameworkCore.Storage.IDbContextTransaction? dbTransaction = null)
+    {
+        // 检查是否已请求取消操作，若是则抛出异常
+        cancellationToken.ThrowIfCancellationRequested();
+        ThrowIfDisposed();
+
+        if (typeof(OrganIdentityUser) == typeof(OrganIdentityUser))
+        {
+            // The user is looked up through the login matching providerKey and provider. The same
+            // provider name is then used for the update.
+            OrganIdentityUser user = await GetUserByUserLogin(providerKey, provider, cancellationToken);
+            await _updateProviderAlterKeyByUser(user, provider, alterKey, cancellationToken, dbTransaction);
+        }
+    }
+    #endregion
+    #region GetOrganQueryable(获取指定机构查询对象)
+    public IQueryable<OrganInfo> GetOrganQueryable(int organId)
+    {
+        // This returns an unexecuted no-tracking query. It yields zero or one organ, and entities
+        // read through it are not saved back.
+        return Context.Organs.Where(x=>x.Id==organId).AsNoTracking();
+    }
+    #endregion
+}
