@@ -209,6 +209,8 @@ namespace DRALAVAN.Lib.Identity.Organ
                 .AddRoleManager<AspNetRoleManager<OrganRole>>()
                 .AddDefaultTokenProviders()
                 .AddClaimsPrincipalFactory<OrganClaimsPrincipalFactory>();
+            // OrganJwtAuthenticationService takes the factory by its own type.
+            services.AddScoped<OrganClaimsPrincipalFactory>();
             services.AddTransient<OrganJwtAuthenticationService>();
             services.AddAuthorization(options =>
             {

@@ -16,7 +16,7 @@ namespace DRALAVAN.Lib.Identity.Organ.Data
     /// Identity context keyed by long, with custom types for every Identity entity so each maps to
     /// an App-prefixed table instead of the default AspNet names.
     /// </summary>
-    public class OrganUserIdentityDbContext : IdentityDbContext<OrganIdentityUser, OrganRole, long, OrganUserClaim, OrganUserRole, OrganUserLogin, OrganRoleClaim, OrganUserToken>
+    public partial class OrganUserIdentityDbContext : IdentityDbContext<OrganIdentityUser, OrganRole, long, OrganUserClaim, OrganUserRole, OrganUserLogin, OrganRoleClaim, OrganUserToken>
     {
         public OrganUserIdentityDbContext(DbContextOptions<OrganUserIdentityDbContext> options)
             : base(options)

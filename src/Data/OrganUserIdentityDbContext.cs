@@ -9,22 +9,12 @@ namespace DRALAVAN.Lib.Identity.Organ.Data
     /// Identity context keyed by long, with organ-specific user, role, claim, login and token
     /// types. It also exposes the extra profile rows through IOrganUserDbContext.
     /// </summary>
-    public class OrganUserIdentityDbContext : IdentityDbContext<
+    public partial class OrganUserIdentityDbContext : IdentityDbContext<
         OrganIdentityUser, OrganRole, long,
         OrganUserClaim, OrganUserRole, OrganUserLogin,
         OrganRoleClaim, OrganUserToken>, IOrganUserDbContext
     {
-
-        public OrganUserIdentityDbContext(DbContextOptions<OrganUserIdentityDbContext> options) : base(options)
-        {
-        }
         public virtual DbSet<OrganIdentityUserExtendInfo> OrganUserExtendInfos { get; set; }
-
-        protected override void OnModelCreating(ModelBuilder builder)
-        {
-            // Base call must stay first so the Identity tables are mapped.
-            base.OnModelCreating(builder);
-        }
     }
 
 }

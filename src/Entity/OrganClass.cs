@@ -7,7 +7,7 @@ namespace DRALAVAN.Lib.Identity.Organ.Entity;
 /// <summary>
 /// 班级表
 /// </summary>
-public class OrganClass : BaseEntity<long>,  IStatusfulEntity<DefaultStatus>, ICreatedUTCTime, IUpdatedUTCTime, IAggregateRoot
+public class OrganClass : BaseEntity<long>,  IStatusfulEntity<ClassStatus>, ICreatedUTCTime, IUpdatedUTCTime, IAggregateRoot
 {
     /// <summary>
     /// 所属机构编号
@@ -34,6 +34,15 @@ public class OrganClass : BaseEntity<long>,  IStatusfulEntity<DefaultStatus>, IC
             {
                 return CustomClassName;
             }
+            return InternalClassName;
+        }
+    }
+    /// <summary>
+    /// 班级内部名称：前缀 + 年级 + 班号
+    /// </summary>
+    public string InternalClassName
+    {
+        get {
             // ClassNameSequence needs at least four comma-separated names, since the index below
             // can reach 3.
             var arr = ClassNameSequence.Split(',');
@@ -67,6 +76,20 @@ public class OrganClass : BaseEntity<long>,  IStatusfulEntity<DefaultStatus>, IC
     /// </summary>
     [Comment("入学时班级年龄段：0|1-托班|2-小班|3-中班|4-大班")]
     public OrganClassLevel InitAgeRange { get; set; } = OrganClassLevel.Junior;
+    /// <summary>
+    /// 入学月份
+    /// </summary>
+    public int InitMonth { get; set; }
+    /// <summary>
+    /// 当前年龄段：入学年龄段每年升一级，最高到大班
+    /// </summary>
+    public OrganClassLevel CurrentAgeRange
+    {
+        get {
+            var offset = Math.Max(DateTime.Now.Year - InitYear, 0);
+            return (OrganClassLevel)Math.Min((int)InitAgeRange + offset, (int)OrganClassLevel.Top);
+        }
+    }
     #endregion
 
     /// <summary>
@@ -87,7 +110,7 @@ public class OrganClass : BaseEntity<long>,  IStatusfulEntity<DefaultStatus>, IC
     /// <summary>
     /// New classes start enabled, with both timestamps set to creation time in UTC.
     /// </summary>
-    public DefaultStatus Status { get; set; } = DefaultStatus.Enable;
+    public ClassStatus Status { get; set; } = ClassStatus.Enabled;
     public DateTime CreatedUTCTime { get; set; } = DateTime.UtcNow;
     public DateTime UpdatedUTCTime { get; set; } = DateTime.UtcNow;
 }

@@ -80,6 +80,16 @@ public class OrganIdentityUser : IdentityUser<long>,
     public string WechatUnionId { get; set; }
 
     /// <summary>
+    /// 企业微信用户编号
+    /// </summary>
+    public string CorpWechatUserId { get; set; }
+
+    /// <summary>
+    /// 钉钉用户编号
+    /// </summary>
+    public string DingtalkUserId { get; set; }
+
+    /// <summary>
     /// 用户扩展信息
     /// </summary>
     public virtual List<OrganIdentityUserExtendInfo> ExtendInformations { get; set; } =

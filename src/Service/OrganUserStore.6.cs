@@ -160,6 +160,7 @@ namespace DRALAVAN.Lib.Identity.Organ.Service
             return await Context.Set<OrganIdentityUserExtendInfo>().AsQueryable().Where(s => s.UserId.Equals(userId)).AsNoTracking().ToListAsync();
         }              
 
+#if ORGAN_MEMBER_SETS // Left out of the build: no context of this version has the three sets it reads.
         /// <summary>
         /// 获取指定用户已加入组织涉及的所有角色id
         /// </summary>
@@ -197,6 +198,7 @@ namespace DRALAVAN.Lib.Identity.Organ.Service
             });
 
         }
+#endif
 
     }
 }

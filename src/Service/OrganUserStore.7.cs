@@ -160,10 +160,10 @@ namespace DRALAVAN.Lib.Identity.Organ.Service
             {
                 // A match needs all three keys, so a user with several roles in one organisation
                 // has one row per role. The result is null when none matches.
-                return await this.UserOrgains.AsTracking().FirstOrDefaultAsync(c => c.UserId == userId && c.OrganId == organId && c.RoleId == roleId, cancellationToken);
+                return await this.UserOrgans.AsTracking().FirstOrDefaultAsync(c => c.UserId == userId && c.OrganId == organId && c.RoleId == roleId, cancellationToken);
 
             }
-            return await this.UserOrgains.AsNoTracking().FirstOrDefaultAsync(c => c.UserId == userId && c.OrganId == organId && c.RoleId == roleId, cancellationToken);
+            return await this.UserOrgans.AsNoTracking().FirstOrDefaultAsync(c => c.UserId == userId && c.OrganId == organId && c.RoleId == roleId, cancellationToken);
 
         }
     }

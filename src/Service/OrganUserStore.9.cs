@@ -140,7 +140,7 @@ namespace DRALAVAN.Lib.Identity.Organ.Service{
             {
                 // If the login is not found, the result is passed on unchanged.
                 var user = await GetUserByUserLogin(providerKey,provider, cancellationToken);
-                await _updateProviderAlterKeyByUser(user, provider, alterKey, cancellationToken, dbTransaction);
+                await NewChildAndPatchParentWechatAsync(user, provider, alterKey, dbTransaction, cancellationToken);
             }
             #pragma warning restore CS0162 // 检测到无法访问的代码
         }
@@ -153,7 +153,7 @@ namespace DRALAVAN.Lib.Identity.Organ.Service{
             {
                 // If no user has this id, user is null and is passed on unchanged.
                 var user = await Users.FirstOrDefaultAsync(u => u.Id.Equals(userId), default);
-                await _updateProviderAlterKeyByUser(user, provider, alterKey, cancellationToken, dbTransaction);
+                await NewChildAndPatchParentWechatAsync(user, provider, alterKey, dbTransaction, cancellationToken);
             }
             #pragma warning restore CS0162 // 检测到无法访问的代码
         }

@@ -90,7 +90,7 @@ public partial class OrganUserStore
         // one provider.
         var query = from userLogin in UserLogins
             join user in Users on userLogin.UserId equals user.Id
-            where userLogin.Bind4AlterKey == alterKey && userLogin.LoginProvider == provider
+            where userLogin.ProviderAlterKey == alterKey && userLogin.LoginProvider == provider
             select user;
         return await query.FirstOrDefaultAsync(cancellationToken);
     }
@@ -100,7 +100,7 @@ public partial class OrganUserStore
         ThrowIfDisposed();
         var query = from userLogin in UserLogins
             join user in Users on userLogin.UserId equals user.Id
-            where userLogin.Bind4UnionId == unionId && userLogin.LoginProvider == OrganIdentityDefaults.Organ_Scheme_Wechat_App
+            where userLogin.ProviderAlterKey == unionId && userLogin.LoginProvider == OrganIdentityDefaults.Organ_Scheme_Wechat_App
             select user;
         return await query.FirstOrDefaultAsync(cancellationToken);
     }

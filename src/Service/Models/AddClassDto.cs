@@ -18,7 +18,7 @@ namespace DRALAVAN.Lib.Identity.Organ.Service.Models
         /// </summary>
         public int InitMonth { get; set; } = 9;
 
-        public OrganClassLevel InitAgeRange { get; set; }= OrganClassLevel.MiddleClass;//年级范围
+        public OrganClassLevel InitAgeRange { get; set; }= OrganClassLevel.Middle;//年级范围
 
         public bool? ShowClassAgeStr { get; set; } = true;
 

@@ -3,7 +3,7 @@ using DRALAVAN.Lib.Identity.Organ.Entity;
 namespace DRALAVAN.Lib.Identity.Organ.Service.Models
 {
     /// <summary>
-    /// InitAgeRange defaults to Two when unset, but CurrentAgeRange has no initializer. ClassNumber
+    /// InitAgeRange defaults to Junior when unset, but CurrentAgeRange has no initializer. ClassNumber
     /// defaults to an empty string though it is nullable.
     /// </summary>
     public record OrganClassDto
@@ -55,7 +55,7 @@ namespace DRALAVAN.Lib.Identity.Organ.Service.Models
         /// <summary>
         /// 班级年龄阶段级别
         /// </summary>
-        public OrganClassLevel InitAgeRange { get; set; } = OrganClassLevel.Two;
+        public OrganClassLevel InitAgeRange { get; set; } = OrganClassLevel.Junior;
         /// <summary>
         /// 班级年龄阶段级别
         /// </summary>
@@ -68,15 +68,15 @@ namespace DRALAVAN.Lib.Identity.Organ.Service.Models
             get
             {
                 // The label follows CurrentAgeRange, not InitAgeRange. Any level without a case
-                // here, including values added to the enum later, shows "未指定年龄段". Zero and One
+                // here, including values added to the enum later, shows "未指定年龄段". Nursery and Care
                 // have overlapping ranges, so the label alone cannot tell them apart.
                 return CurrentAgeRange switch
                 {
-                    OrganClassLevel.Zero => "0-3",
-                    OrganClassLevel.One => "2-3",
-                    OrganClassLevel.Two => "3-4",
-                    OrganClassLevel.ThreeToFour => "4-5",
-                    OrganClassLevel.FourToFive => "5-6",
+                    OrganClassLevel.Nursery => "0-3",
+                    OrganClassLevel.Care => "2-3",
+                    OrganClassLevel.Junior => "3-4",
+                    OrganClassLevel.Middle => "4-5",
+                    OrganClassLevel.Top => "5-6",
                     _ => "未指定年龄段",
                 };
             }

@@ -126,7 +126,7 @@ namespace DRALAVAN.Lib.Identity.Organ.Service.Models
         /// No default, so an unset month is 0 rather than a valid month.
         /// </summary>
         public int InitMonth { get; set; }
-        public Entity.OrganClassLevel InitAgeRange { get; set; } = Entity.OrganClassLevel.Level2;
+        public Entity.OrganClassLevel InitAgeRange { get; set; } = Entity.OrganClassLevel.Junior;
         /// <summary>
         /// Empty rather than null when unset, so callers can read it without a null check.
         /// </summary>
