@@ -603,7 +603,7 @@ namespace DRALAVAN.Lib.Identity.Organ.Service
 			params Expression<Func<OrganChild, object>>[] properties )
 		{
 			OrganChild c = _OrganChildMapper(model);
-			properties.Append(x=>x.UpdatedUTCTime);
+			properties = properties.Append(x=>x.UpdatedUTCTime).ToArray();
 			_db.GetRepository<OrganChild>(false).Update(c, properties);
 			await _db.SaveChangesAsync();
 		}
@@ -616,7 +616,7 @@ namespace DRALAVAN.Lib.Identity.Organ.Service
 			//  最小属性
 			if(!properties.Any(x=>x.Equals(nameof(OrganClass.UpdatedUTCTime), StringComparison.InvariantCultureIgnoreCase)))
 			{
-				properties.Append(nameof(OrganClass.UpdatedUTCTime));
+				properties = properties.Append(nameof(OrganClass.UpdatedUTCTime)).ToArray();
 			}
 			_db.GetRepository<OrganChild>(false).Update(c, properties);
 			await _db.SaveChangesAsync();
@@ -633,7 +633,8 @@ namespace DRALAVAN.Lib.Identity.Organ.Service
 				NickName = model.NickName,
 				OtherName = model.OtherName,
 				BirthDate = model.BirthDate,
-				Avatar = model.Avatar
+				Avatar = model.Avatar,
+				UpdatedUTCTime = DateTime.UtcNow
 			};
 			return c;
 		}
