@@ -383,8 +383,8 @@ namespace DRALAVAN.Lib.Identity.Organ.Service
             {
                 (int)OrganUserQueryOrder.CreatedTimeDesc => query.OrderByDescending(x => x.CreatedUTCTime),
                 (int)OrganUserQueryOrder.CreatedTimeAsce => query.OrderBy(x => x.CreatedUTCTime),
-                (int)OrganUserQueryOrder.IdDecs => query.OrderBy(x => x.Id),
-                (int)OrganUserQueryOrder.IdAsce => query.OrderByDescending(x => x.Id),
+                (int)OrganUserQueryOrder.IdDecs => query.OrderByDescending(x => x.Id),
+                (int)OrganUserQueryOrder.IdAsce => query.OrderBy(x => x.Id),
                 (int)OrganUserQueryOrder.FullNameAsce => query.OrderBy(x => x.FullName),
                 (int)OrganUserQueryOrder.UserNameAsce => query.OrderBy(x => x.UserName),
                 _ => query,

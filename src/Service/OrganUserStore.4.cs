@@ -57,14 +57,18 @@ namespace DRALAVAN.Lib.Identity.Organ.Service
                     UserAccessType = x.UserAccessType,
                     UserName = x.UserName,
                     WechatUnionId = x.WechatUnionId,
-                    ExtendInformations = x.ExtendInformations.Select(e => new OrganIdentityUserExtendInfo()
+                    // Each entry's class comes through a left join: MariaDB, which stands in for
+                    // SQL Server, cannot run the OUTER APPLY that a FirstOrDefault per entry becomes.
+                    ExtendInformations = x.ExtendInformations
+                        .GroupJoin(classes, e => e.ExtValue, c => c.Id.ToString(), (e, found) => new { e, found })
+                        .SelectMany(j => j.found.DefaultIfEmpty(), (j, c) => new OrganIdentityUserExtendInfo()
                     {
-                        Id = e.Id,
-                        UserId = e.UserId,
-                        ExtType = e.ExtType,
-                        ExtValue = e.ExtValue,
-                        CreatedUTCTime = e.CreatedUTCTime,
-                        ExtValueAppend = e.ExtType == "urn:dralavan:identity:class" ? classes.Where(c => c.Id.ToString() == e.ExtValue).Select(c => c.ClassDisplayName).FirstOrDefault() : e.ExtValueAppend
+                        Id = j.e.Id,
+                        UserId = j.e.UserId,
+                        ExtType = j.e.ExtType,
+                        ExtValue = j.e.ExtValue,
+                        CreatedUTCTime = j.e.CreatedUTCTime,
+                        ExtValueAppend = j.e.ExtType == "urn:dralavan:identity:class" ? (c == null ? null : c.ClassDisplayName) : j.e.ExtValueAppend
                     }).ToList(),
                 });
             }
