@@ -28,12 +28,15 @@ public class OrganHost : IAsyncLifetime
     private readonly string _database;
     private readonly Dictionary<string, string> _settings;
     private readonly Action<WebApplication> _map;
+    private readonly Action<IServiceCollection> _configure;
 
-    public OrganHost(string database, Dictionary<string, string> settings = null, Action<WebApplication> map = null)
+    public OrganHost(string database, Dictionary<string, string> settings = null, Action<WebApplication> map = null,
+        Action<IServiceCollection> configure = null)
     {
         _database = database;
         _settings = settings ?? new();
         _map = map;
+        _configure = configure;
     }
 
     public WebApplication App { get; private set; }
@@ -66,6 +69,7 @@ public class OrganHost : IAsyncLifetime
         UseMariaDb<OrganUserIdentityDbContext>(builder.Services, ConnectionString, serverVersion);
         // The OrganAuthorize policy names WeChatWeb, which AddAppIdentity leaves to the host.
         builder.Services.AddAuthentication().AddCookie("WeChatWeb");
+        _configure?.Invoke(builder.Services);
 
         App = builder.Build();
         App.UseAuthentication();
