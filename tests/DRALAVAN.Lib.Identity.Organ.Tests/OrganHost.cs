@@ -45,6 +45,17 @@ public class OrganHost : IAsyncLifetime
 
     public IServiceScope Scope() => App.Services.CreateScope();
 
+    /// <summary>
+    /// One call on a service of a request scope of its own, as a web request has it.
+    /// </summary>
+    public async Task<T> Call<TService, T>(Func<TService, Task<T>> call)
+    {
+        using var scope = Scope();
+        return await call(scope.ServiceProvider.GetRequiredService<TService>());
+    }
+
+    public Task Call<TService>(Func<TService, Task> call) => Call<TService, int>(async service => { await call(service); return 0; });
+
     public async Task InitializeAsync()
     {
         var builder = WebApplication.CreateBuilder();

@@ -25,13 +25,9 @@ public class OrganManagerTests : IClassFixture<OrganManagerFixture>
         _host = host;
     }
 
-    private async Task<T> Call<T>(Func<IOrganManager, Task<T>> call)
-    {
-        using var scope = _host.Scope();
-        return await call(scope.ServiceProvider.GetRequiredService<IOrganManager>());
-    }
+    private Task<T> Call<T>(Func<IOrganManager, Task<T>> call) => _host.Call(call);
 
-    private Task Call(Func<IOrganManager, Task> call) => Call(async m => { await call(m); return 0; });
+    private Task Call(Func<IOrganManager, Task> call) => _host.Call(call);
 
     private async Task<long> AddClass(int organId, string number = "一", int initYear = 0)
     {

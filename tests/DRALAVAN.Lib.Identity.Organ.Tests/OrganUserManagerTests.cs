@@ -27,13 +27,9 @@ public class OrganUserManagerTests : IClassFixture<OrganUserManagerFixture>
         _host = host;
     }
 
-    private async Task<T> Call<T>(Func<OrganUserManager, Task<T>> call)
-    {
-        using var scope = _host.Scope();
-        return await call(scope.ServiceProvider.GetRequiredService<OrganUserManager>());
-    }
+    private Task<T> Call<T>(Func<OrganUserManager, Task<T>> call) => _host.Call(call);
 
-    private Task Call(Func<OrganUserManager, Task> call) => Call(async m => { await call(m); return 0; });
+    private Task Call(Func<OrganUserManager, Task> call) => _host.Call(call);
 
     private async Task<OrganIdentityUser> CreateUser(string userName, string fullName = null)
     {
