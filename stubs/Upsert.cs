@@ -3,6 +3,7 @@
 // is matched on the members of the On key, first among the rows this call adds, then in the
 // database; a match takes the WhenMatched assignments, anything else is inserted.
 using System.Linq.Expressions;
+using System.Reflection;
 using Microsoft.EntityFrameworkCore.Infrastructure;
 
 namespace Microsoft.EntityFrameworkCore;
@@ -18,8 +19,8 @@ public class UpsertCommand<TEntity> where TEntity : class
 {
     private readonly DbSet<TEntity> _set;
     private readonly IEnumerable<TEntity> _entities;
-    private IReadOnlyList<MemberExpression> _match = Array.Empty<MemberExpression>();
-    private LambdaExpression _update;
+    private IReadOnlyList<(MemberInfo Member, Func<TEntity, object> Read)> _key = Array.Empty<(MemberInfo, Func<TEntity, object>)>();
+    private IReadOnlyList<(string Property, Func<TEntity, TEntity, object> Value)> _update = Array.Empty<(string, Func<TEntity, TEntity, object>)>();
 
     public UpsertCommand(DbSet<TEntity> set, IEnumerable<TEntity> entities)
     {
@@ -33,9 +34,9 @@ public class UpsertCommand<TEntity> where TEntity : class
     public UpsertCommand<TEntity> On(Expression<Func<TEntity, object>> match)
     {
         var body = match.Body is UnaryExpression unary ? unary.Operand : match.Body;
-        _match = body is NewExpression members
-            ? members.Arguments.Cast<MemberExpression>().ToList()
-            : new[] { (MemberExpression)body };
+        var members = body is NewExpression anonymous ? anonymous.Arguments.Cast<MemberExpression>() : new[] { (MemberExpression)body };
+        _key = members.Select(member => (member.Member, Expression.Lambda<Func<TEntity, object>>(
+            Expression.Convert(member, typeof(object)), match.Parameters).Compile())).ToList();
         return this;
     }
 
@@ -44,7 +45,10 @@ public class UpsertCommand<TEntity> where TEntity : class
     /// </summary>
     public UpsertCommand<TEntity> WhenMatched(Expression<Func<TEntity, TEntity, TEntity>> update)
     {
-        _update = update;
+        _update = ((MemberInitExpression)update.Body).Bindings.Cast<MemberAssignment>()
+            .Select(binding => (binding.Member.Name, Expression.Lambda<Func<TEntity, TEntity, object>>(
+                Expression.Convert(binding.Expression, typeof(object)), update.Parameters).Compile()))
+            .ToList();
         return this;
     }
 
@@ -56,34 +60,31 @@ public class UpsertCommand<TEntity> where TEntity : class
         var added = new List<TEntity>();
         foreach (var entity in _entities)
         {
-            var isMatch = MatchOf(entity);
-            var stored = added.FirstOrDefault(isMatch.Compile())
-                ?? await _set.FirstOrDefaultAsync(isMatch, cancellationToken);
+            var key = _key.Select(k => k.Read(entity)).ToList();
+            var stored = added.FirstOrDefault(row => _key.Select(k => k.Read(row)).SequenceEqual(key))
+                ?? await _set.FirstOrDefaultAsync(MatchOf(key), cancellationToken);
             if (stored == null)
             {
                 _set.Add(entity);
                 added.Add(entity);
+                continue;
             }
-            else if (_update != null)
+            foreach (var (property, value) in _update)
             {
-                foreach (var binding in ((MemberInitExpression)_update.Body).Bindings.Cast<MemberAssignment>())
-                {
-                    var value = Expression.Lambda(binding.Expression, _update.Parameters).Compile().DynamicInvoke(stored, entity);
-                    _set.Entry(stored).Property(binding.Member.Name).CurrentValue = value;
-                }
+                _set.Entry(stored).Property(property).CurrentValue = value(stored, entity);
             }
         }
         return await _set.GetService<ICurrentDbContext>().Context.SaveChangesAsync(cancellationToken);
     }
 
-    private Expression<Func<TEntity, bool>> MatchOf(TEntity entity)
+    private Expression<Func<TEntity, bool>> MatchOf(IReadOnlyList<object> key)
     {
         var row = Expression.Parameter(typeof(TEntity), "row");
         Expression condition = null;
-        foreach (var member in _match)
+        for (var i = 0; i < _key.Count; i++)
         {
-            var stored = Expression.MakeMemberAccess(row, member.Member);
-            var given = Expression.Lambda(member, (ParameterExpression)member.Expression!).Compile().DynamicInvoke(entity);
+            var stored = Expression.MakeMemberAccess(row, _key[i].Member);
+            var given = key[i];
             // Read through a closure, so the query sends the value as a parameter.
             Expression<Func<object>> value = () => given;
             var equal = Expression.Equal(stored, Expression.Convert(value.Body, stored.Type));
