@@ -195,9 +195,9 @@ namespace DRALAVAN.Lib.Identity.Organ.Data
             );
             builder.Property(m => m.IsDefault).HasDefaultValue(false);
             builder.Property(m => m.IsDeleted).HasDefaultValue(false);
-            // UseIdentityColumn is SQL Server specific, so Id is filled by the database and not
-            // set by callers there.
-            builder.Property(m => m.Id).UseIdentityColumn();
+            // Id is filled by the database on every provider and read back after an insert;
+            // UseIdentityColumn is SQL Server's form of it.
+            builder.Property(m => m.Id).UseIdentityColumn().ValueGeneratedOnAdd();
             builder
                 .HasOne(p => p.User)
                 .WithMany(u => u.Organs)

@@ -169,8 +169,11 @@ public class OrganUserManagerTests : IClassFixture<OrganUserManagerFixture>
     {
         var user = await CreateUser("member");
         var role = await CreateRole("teacher-m");
-        await Call(m => m.AddUserOrgan(Membership(user.Id, 1, role, "One")));
-        await Call(m => m.AddUserOrgan(Membership(user.Id, 2, role, "Two")));
+        // Two adds in one scope: each returns the row's id, and the second clears the first's default.
+        var (one, two) = await Call(async m => (await m.AddUserOrgan(Membership(user.Id, 1, role, "One")),
+            await m.AddUserOrgan(Membership(user.Id, 2, role, "Two"))));
+        Assert.Equal(new[] { (one, false), (two, true) },
+            (await Call(m => m.GetOrgansByUser(user.Id))).OrderBy(x => x.OrganId).Select(x => (x.Id, x.IsDefault)));
         await Call(m => m.AddUserOrgan(Membership(user.Id, 3, role, "Three")));
 
         // Adding clears the previous default.
