@@ -93,8 +93,7 @@ public class OrganUserDbContext : IdentityDbContext<
         // Comment text is emitted into the database schema.
         builder.Entity<OrganIdentityUserExtendInfo>().HasComment("用户扩展信息表:用键值对扩展文本类描述信息");
         builder.Entity<OrganIdentityUserExtendInfo>().HasKey(e => e.Id);
-        // ConfigureOrganIdentityUserExtendInfo runs later and also calls ToTable; the last call
-        // sets the table name.
+        // The same table as OrganUserIdentityDbContext maps.
         builder.Entity<OrganIdentityUserExtendInfo>().ToTable("AppUserExtends");
         builder.Entity<OrganIdentityUserExtendInfo>().Property(e => e.ExtType).IsRequired();
         // The same relationship is declared again in ConfigureOrganIdentityUser; the two
@@ -122,7 +121,7 @@ public class OrganUserDbContext : IdentityDbContext<
     private void ConfigureOrganIdentityUserExtendInfo(EntityTypeBuilder<OrganIdentityUserExtendInfo> builder)
     {
         // The key is named by string here, so renaming Id must keep nameof in step.
-        builder.ToTable("OrganIdentityUserExtendInfo").HasKey(new[] { nameof(OrganIdentityUserExtendInfo.Id) });
+        builder.HasKey(new[] { nameof(OrganIdentityUserExtendInfo.Id) });
     }
     private void ConfigureOrganUserClass(EntityTypeBuilder<OrganUserClass> builder)
     {

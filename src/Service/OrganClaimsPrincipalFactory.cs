@@ -32,7 +32,8 @@ public class OrganClaimsPrincipalFactory : UserClaimsPrincipalFactory<OrganIdent
         var x = await this._userManager.GetRolesAsync(user);
 
         var roleClaims = x.Select(x => new Claim(this._identityOptions.ClaimsIdentity.RoleClaimType, x));
-        identity.AddClaims(roleClaims);
+        // The base factory has added the user's roles already; only missing ones are added here.
+        identity.AddClaims(roleClaims.Where(c => !identity.HasClaim(c.Type, c.Value)));
 
 
         if (UserManager is OrganUserManager um)

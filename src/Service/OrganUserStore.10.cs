@@ -146,8 +146,16 @@ namespace DRALAVAN.Lib.Identity.Organ.Service
             catch (Exception ex)
             {
                 _logger.LogError($"error occured.\n {ex.ToString()}");
-                // Undoes the whole save, and nothing is rethrown to the caller.
+                // Undoes the whole save, then rethrows so the caller sees the failure.
                 transaction.Rollback();
+                throw;
+            }
+            finally
+            {
+                if (usingOutTransaction == false)
+                {
+                    transaction.Dispose();
+                }
             }
         }
     }

@@ -28,7 +28,7 @@ namespace DRALAVAN.Lib.Identity.Organ.Service
 
         /// <summary>
         /// Adds a membership and clears the user's previous default in one unit of work. Returns
-        /// the new row's Id, or 0 if any step throws; the exception is logged and not rethrown.
+        /// the new row's Id; if any step throws, the exception is logged and rethrown.
         /// </summary>
         public async Task<long> AddUserOrgan(UserOrgan userOrgan, CancellationToken cancellationToken = default,
             IDbContextTransaction? dbTransaction = null)
@@ -71,8 +71,15 @@ namespace DRALAVAN.Lib.Identity.Organ.Service
             {
                 _logger.LogError(e.ToString());
                 trans.Rollback();
+                throw;
             }
-            return 0;
+            finally
+            {
+                if (!useSharedTransaction)
+                {
+                    trans.Dispose();
+                }
+            }
         }
 
         /// <summary>
@@ -145,8 +152,15 @@ namespace DRALAVAN.Lib.Identity.Organ.Service
             {
                 _logger.LogError($"error occured.\n {e.ToString()}");
                 trans.Rollback();
-                // Rethrows after rollback, unlike AddUserOrgan, so callers see the failure.
+                // Rethrows after rollback, so callers see the failure.
                 throw;
+            }
+            finally
+            {
+                if (!useSharedTransaction)
+                {
+                    trans.Dispose();
+                }
             }
         }
 
@@ -218,6 +232,13 @@ namespace DRALAVAN.Lib.Identity.Organ.Service
                 _logger.LogError($"error occured.\n {e.ToString()}");
                 trans.Rollback();
                 throw;
+            }
+            finally
+            {
+                if (!useSharedTransaction)
+                {
+                    trans.Dispose();
+                }
             }
         }
 

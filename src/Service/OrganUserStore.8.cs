@@ -127,6 +127,13 @@ public partial class OrganUserStore : UserStore<OrganIdentityUser, OrganRole, Or
             dbTransaction!.Rollback();
             throw;
         }
+        finally
+        {
+            if (!beginTransaction)
+            {
+                dbTransaction?.Dispose();
+            }
+        }
 
 
 

@@ -129,6 +129,13 @@ namespace DRALAVAN.Lib.Identity.Organ.Service{
                 dbTrans.Rollback();
                 throw;
             }
+            finally
+            {
+                if (!withCustTransaction)
+                {
+                    dbTrans.Dispose();
+                }
+            }
 
         }
         async Task _updateProviderAlterKeyByProviderKey(string providerKey, string provider, string alterKey, CancellationToken cancellationToken, IDbContextTransaction? dbTransaction)

@@ -138,18 +138,19 @@ public partial class OrganUserStore
     {
         cancellationToken.ThrowIfCancellationRequested();
         var exts = new List<OrganIdentityUserExtendInfo>();
-        foreach (var id in ids)
+        // Only ids of rows that belong to userId are kept; the others are skipped.
+        var owned = await Context.Set<OrganIdentityUserExtendInfo>().Where(s => s.UserId.Equals(userId) && ids.Contains(s.Id)).Select(s => s.Id).ToListAsync(cancellationToken);
+        foreach (var id in ids.Where(owned.Contains))
         {
             // Each id becomes a stub holding only its key, so rows are deleted by Id alone without
             // loading them. A duplicate id makes EF Core refuse to track two instances with the
-            // same key, and an id with no row makes SaveChangesAsync throw a concurrency
-            // exception.
+            // same key.
             exts.Add(new OrganIdentityUserExtendInfo() { Id = id });
         }
 
         Context.Set<OrganIdentityUserExtendInfo>().RemoveRange(exts);
         await Context.SaveChangesAsync();
-        // This is the number of ids passed in, not a count of rows confirmed deleted.
+        // This is the number of the user's own ids passed in.
         return exts.Count;
     }
 

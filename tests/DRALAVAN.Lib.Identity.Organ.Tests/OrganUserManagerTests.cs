@@ -1,8 +1,10 @@
+using DRALAVAN.Lib.Identity.Organ.Data;
 using DRALAVAN.Lib.Identity.Organ.Entity;
 using DRALAVAN.Lib.Identity.Organ.Service;
 using DRALAVAN.Lib.Identity.Organ.Service.Models;
 using DRALAVAN.WebApi.Services.Models;
 using Microsoft.AspNetCore.Identity;
+using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace DRALAVAN.Lib.Identity.Organ.Tests;
@@ -64,6 +66,8 @@ public class OrganUserManagerTests : IClassFixture<OrganUserManagerFixture>
             new OrganUserLogin { UserId = user.Id, LoginProvider = OrganIdentityDefaults.Organ_Scheme_Wechat_App, ProviderKey = "openid-1" }));
         Assert.True(result.Succeeded);
         await Call(m => m.UpdateProviderAlterKeyByUser(user.Id, OrganIdentityDefaults.Organ_Scheme_Wechat_App, "union-1"));
+        // A key longer than its column fails the save: the caller sees it, and the old key stays.
+        await Assert.ThrowsAsync<DbUpdateException>(() => Call(m => m.UpdateProviderAlterKeyByUser(user.Id, OrganIdentityDefaults.Organ_Scheme_Wechat_App, new string('k', 451))));
 
         Assert.Equal(user.Id, (await Call(m => m.GetUserByUserLogin("openid-1", OrganIdentityDefaults.Organ_Scheme_Wechat_App))).Id);
         Assert.Equal(user.Id, (await Call(m => m.GetUserByProviderAlterKey("union-1", OrganIdentityDefaults.Organ_Scheme_Wechat_App))).Id);
@@ -111,8 +115,21 @@ public class OrganUserManagerTests : IClassFixture<OrganUserManagerFixture>
         Assert.Equal(3, (await Call(m => m.GetUserWithExtendInfo(user.Id))).ExtendInformations.Count);
 
         var ids = (await Call(m => m.GetExtendInfo(user.Id))).Where(x => x.ExtType != "scope").Select(x => x.Id).ToList();
+        // Another user's id removes none of them.
+        var other = await CreateUser("extends-other");
+        Assert.Equal(0, await Call(m => m.RemoveUserExtendInfo(other.Id, ids)));
         Assert.Equal(2, await Call(m => m.RemoveUserExtendInfo(user.Id, ids)));
         Assert.Equal("scope", (await Call(m => m.GetExtendInfo(user.Id))).Single().ExtType);
+    }
+
+    [Fact]
+    public void Both_user_contexts_map_extend_info_to_one_table()
+    {
+        using var scope = _host.Scope();
+        var identity = scope.ServiceProvider.GetRequiredService<OrganUserIdentityDbContext>();
+        using var older = new OrganUserDbContext(new DbContextOptionsBuilder<OrganUserDbContext>().UseSqlServer("Server=.").Options);
+        Assert.Equal(identity.Model.FindEntityType(typeof(OrganIdentityUserExtendInfo)).GetTableName(),
+            older.Model.FindEntityType(typeof(OrganIdentityUserExtendInfo)).GetTableName());
     }
 
     [Fact]
@@ -225,6 +242,8 @@ public class OrganUserManagerTests : IClassFixture<OrganUserManagerFixture>
         await Assert.ThrowsAsync<ArgumentException>(() => Call(m => m.EditUserOrganRole(user.Id, 1, role, role)));
         await Call(m => m.AddUserOrgan(Membership(user.Id, 1, role, "One")));
         await Assert.ThrowsAsync<ArgumentException>(() => Call(m => m.EditUserOrganRole(user.Id, 1, -1, role)));
+        // A display name longer than its column fails the save, and the caller sees it.
+        await Assert.ThrowsAsync<DbUpdateException>(() => Call(m => m.AddUserOrgan(Membership(user.Id, 2, role, new string('x', 129)))));
     }
 
     [Fact]
