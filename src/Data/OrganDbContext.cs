@@ -39,13 +39,13 @@ public class OrganDbContext : DRALAVAN.Lib.Data.BaseDbContext
 
         // Each entity's mapping is kept in its own method; some of them read this.Database, so
         // they depend on the provider this context was built with.
-        builder.Entity<OrganInfo>(_configureOrgan);
-        builder.Entity<OrganClass>(_configureOrganClass);
-        builder.Entity<OrganChild>(_configureOrganChild);
+        builder.Entity<OrganInfo>(ConfigureOrgan);
+        builder.Entity<OrganClass>(ConfigureOrganClass);
+        builder.Entity<OrganChild>(ConfigureOrganChild);
     }
 
 
-    private void _configureOrgan(EntityTypeBuilder<OrganInfo> builder)
+    private void ConfigureOrgan(EntityTypeBuilder<OrganInfo> builder)
     {
         builder.ToTable("Organ");
 
@@ -115,7 +115,7 @@ public class OrganDbContext : DRALAVAN.Lib.Data.BaseDbContext
             }
         }
     }
-    private void _configureOrganClass(EntityTypeBuilder<OrganClass> builder)
+    private void ConfigureOrganClass(EntityTypeBuilder<OrganClass> builder)
     {
         builder.ToTable("OrganClass");
         
@@ -156,7 +156,7 @@ public class OrganDbContext : DRALAVAN.Lib.Data.BaseDbContext
             }
         }
     }
-    private void _configureOrganChild(EntityTypeBuilder<OrganChild> builder)
+    private void ConfigureOrganChild(EntityTypeBuilder<OrganChild> builder)
     {
         builder.ToTable("OrganChild");
 

@@ -58,7 +58,7 @@ namespace DRALAVAN.Lib.Identity.Organ.Service
 				OrganClass c;
 				foreach(AddClassDto item in list)
 				{
-					c = _OrganClassMapper(item);
+					c = MapOrganClass(item);
 					await Context.OrganClasses.AddAsync(c);
 				}
 				// All new classes are saved in a single SaveChanges call at the end.
@@ -66,7 +66,7 @@ namespace DRALAVAN.Lib.Identity.Organ.Service
 			}
 		}
 
-		private OrganClass _OrganClassMapper( AddClassDto model )
+		private OrganClass MapOrganClass( AddClassDto model )
 		{
 			OrganClass c = new OrganClass
 			{
@@ -124,7 +124,7 @@ namespace DRALAVAN.Lib.Identity.Organ.Service
 				OrganChild c;
 				foreach(AddChildDto item in list)
 				{
-					c = _OrganChildMapper(item);
+					c = MapOrganChild(item);
 					await Context.OrganChildren.AddAsync(c);
 				}
 				await _db.SaveChangesAsync();
@@ -132,7 +132,7 @@ namespace DRALAVAN.Lib.Identity.Organ.Service
 		}
 
 
-		private OrganChild _OrganChildMapper( AddChildDto model )
+		private OrganChild MapOrganChild( AddChildDto model )
 		{
 			OrganChild c = new OrganChild
 			{
@@ -536,7 +536,7 @@ namespace DRALAVAN.Lib.Identity.Organ.Service
 		{
 			// Only the listed properties are written from this mapped entity. Mapped values for
 			// any other property are ignored.
-			OrganClass c = _OrganClassMapper(model);
+			OrganClass c = MapOrganClass(model);
 			// UpdatedUTCTime is always added to the updated columns, even if the caller already
 			// listed it.
 			properties = properties.Append(x=>x.UpdatedUTCTime).ToArray();
@@ -547,7 +547,7 @@ namespace DRALAVAN.Lib.Identity.Organ.Service
 			UpdateOrganClassDto model,
 			params string[] properties  )
 		{
-			OrganClass c = _OrganClassMapper(model);
+			OrganClass c = MapOrganClass(model);
 			//  最小属性
 			if(!properties.Any(x=>x.Equals(nameof(OrganClass.UpdatedUTCTime), StringComparison.InvariantCultureIgnoreCase)))
 			{
@@ -556,7 +556,7 @@ namespace DRALAVAN.Lib.Identity.Organ.Service
 			_db.GetRepository<OrganClass>(false).Update(c, properties);
 			await _db.SaveChangesAsync();
 		}
-		private OrganClass _OrganClassMapper( UpdateOrganClassDto model )
+		private OrganClass MapOrganClass( UpdateOrganClassDto model )
 		{
 			OrganClass c = new OrganClass
 			{
@@ -602,7 +602,7 @@ namespace DRALAVAN.Lib.Identity.Organ.Service
 			UpdateOrganChildDto model,
 			params Expression<Func<OrganChild, object>>[] properties )
 		{
-			OrganChild c = _OrganChildMapper(model);
+			OrganChild c = MapOrganChild(model);
 			properties = properties.Append(x=>x.UpdatedUTCTime).ToArray();
 			_db.GetRepository<OrganChild>(false).Update(c, properties);
 			await _db.SaveChangesAsync();
@@ -612,7 +612,7 @@ namespace DRALAVAN.Lib.Identity.Organ.Service
 			UpdateOrganChildDto model,
 			params string[] properties )
 		{
-			OrganChild c = _OrganChildMapper(model);
+			OrganChild c = MapOrganChild(model);
 			//  最小属性
 			if(!properties.Any(x=>x.Equals(nameof(OrganClass.UpdatedUTCTime), StringComparison.InvariantCultureIgnoreCase)))
 			{
@@ -622,7 +622,7 @@ namespace DRALAVAN.Lib.Identity.Organ.Service
 			await _db.SaveChangesAsync();
 		}
 
-		private OrganChild _OrganChildMapper( UpdateOrganChildDto model )
+		private OrganChild MapOrganChild( UpdateOrganChildDto model )
 		{
 			OrganChild c = new OrganChild
 			{

@@ -80,7 +80,7 @@ namespace DRALAVAN.Lib.Identity.Organ.Service {
                 trans = await Context.Database.BeginTransactionAsync(cancellationToken);
             }
             try {
-                await _changeDefaultOrganHandler(organId, userId, cancellationToken);
+                await ChangeDefaultOrganHandler(organId, userId, cancellationToken);
                 await Context.SaveChangesAsync();
                 // Only a transaction begun here is committed here; a shared one stays open until
                 // the caller commits it.
@@ -110,7 +110,7 @@ namespace DRALAVAN.Lib.Identity.Organ.Service {
         /// <param name="userId"></param>
         /// <param name="cancellationToken"></param>
         /// <returns></returns>
-        private async Task _cancelCurrentDefaultOrgan(long userId, CancellationToken cancellationToken = default) {
+        private async Task CancelCurrentDefaultOrgan(long userId, CancellationToken cancellationToken = default) {
             // Only one default row is cleared; if several rows are flagged as default, the others
             // stay flagged.
             var curOrgan = await UserOrgans.Where(s => s.IsDefault && s.UserId.Equals(userId) && !s.IsDeleted).FirstOrDefaultAsync(cancellationToken);
@@ -131,7 +131,7 @@ namespace DRALAVAN.Lib.Identity.Organ.Service {
         /// <param name="userId"></param>
         /// <param name="cancellationToken"></param>
         /// <returns></returns>
-        private async Task<UserOrgan?> _changeDefaultOrganHandler(int organId, long userId, CancellationToken cancellationToken = default) {
+        private async Task<UserOrgan?> ChangeDefaultOrganHandler(int organId, long userId, CancellationToken cancellationToken = default) {
             // A membership counts only while ExpireUtcDate is not yet past; one that expires
             // exactly now still matches because the comparison is >=.
             var organ = await UserOrgans.FirstOrDefaultAsync(s => s.OrganId.Equals(organId) && s.UserId.Equals(userId) && s.ExpireUtcDate >= DateTime.UtcNow, cancellationToken);
@@ -143,7 +143,7 @@ namespace DRALAVAN.Lib.Identity.Organ.Service {
                 // The old default is cleared before the new one is set, and both changes go into
                 // the same SaveChanges, so readers see either the old default or the new one and
                 // never two.
-                await _cancelCurrentDefaultOrgan(userId);
+                await CancelCurrentDefaultOrgan(userId);
                 organ.IsDefault = true;
                 this.ApplyUpdateIfUntracked(organ);
             } else {
@@ -156,7 +156,7 @@ namespace DRALAVAN.Lib.Identity.Organ.Service {
         /// 设置最近创建的一个为默认机构，而不是随便找一个将其设置为默认
         /// </summary>
         /// <returns></returns>
-        private async Task _setLastOrganAsDefault(long userId, CancellationToken cancellationToken = default) {
+        private async Task SetLastOrganAsDefault(long userId, CancellationToken cancellationToken = default) {
             // Picks the newest live membership by CreateUtcTime, so the choice does not depend on
             // row order; when none qualifies, the user is left without a default.
             var organ = await UserOrgans.Where(x => x.UserId == userId && !x.IsDefault && !x.IsDeleted && x.Status == DRALAVAN.Lib.Data.Consts.DefaultStatus.Normal && x.ExpireUtcDate >= DateTime.UtcNow)

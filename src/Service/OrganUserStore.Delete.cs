@@ -108,7 +108,7 @@ namespace DRALAVAN.Lib.Identity.Organ.Service{
                     // transaction.
                     if (isDefault)
                     {
-                        await _setLastOrganAsDefault(userId, default);
+                        await SetLastOrganAsDefault(userId, default);
                     }
                     await Context.SaveChangesAsync(default);
                 }
@@ -138,7 +138,7 @@ namespace DRALAVAN.Lib.Identity.Organ.Service{
             }
 
         }
-        async Task _updateProviderAlterKeyByProviderKey(string providerKey, string provider, string alterKey, CancellationToken cancellationToken, IDbContextTransaction? dbTransaction)
+        async Task UpdateProviderAlterKeyByProviderKey(string providerKey, string provider, string alterKey, CancellationToken cancellationToken, IDbContextTransaction? dbTransaction)
         {
             cancellationToken.ThrowIfCancellationRequested();
             ThrowIfDisposed();
@@ -151,7 +151,7 @@ namespace DRALAVAN.Lib.Identity.Organ.Service{
             }
             #pragma warning restore CS0162 // 检测到无法访问的代码
         }
-        async Task _updateProviderAlterKeyByUserId(long userId, string provider, string alterKey, CancellationToken cancellationToken, IDbContextTransaction? dbTransaction)
+        async Task UpdateProviderAlterKeyByUserId(long userId, string provider, string alterKey, CancellationToken cancellationToken, IDbContextTransaction? dbTransaction)
         {
             cancellationToken.ThrowIfCancellationRequested();
             ThrowIfDisposed();

@@ -97,9 +97,9 @@ public partial class OrganUserStore
         });
         // With forceInsert set, the two match flags are ignored and every entry is inserted as-is.
         if (!forceInsert)
-            return await _mergeUserExtends(filters, matchExtTypeOnlyOnMerge, matchExtValueForSecondMatch, cancellationToken);
+            return await UpsertUserExtends(filters, matchExtTypeOnlyOnMerge, matchExtValueForSecondMatch, cancellationToken);
         else
-            return await _forceAddUserExtends(filters, cancellationToken);
+            return await InsertUserExtends(filters, cancellationToken);
     }
     /// <summary>
     /// 合并用户扩展信息
@@ -121,9 +121,9 @@ public partial class OrganUserStore
         // The same branching as the dictionary overload, but the entities are passed through
         // unchanged. The caller sets UserId and the append value.
         if (!forceInsert)
-            result= await _mergeUserExtends(data, matchExtTypeOnlyOnMerge, matchExtValueForSecondMatch, cancellationToken);
+            result= await UpsertUserExtends(data, matchExtTypeOnlyOnMerge, matchExtValueForSecondMatch, cancellationToken);
         else
-            result= await _forceAddUserExtends(data, cancellationToken);
+            result= await InsertUserExtends(data, cancellationToken);
 
         return result;
     }

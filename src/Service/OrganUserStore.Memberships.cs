@@ -19,7 +19,7 @@ namespace DRALAVAN.Lib.Identity.Organ.Service
     public partial class OrganUserStore : UserStore<OrganIdentityUser, OrganRole, OrganUserIdentityDbContext, long, OrganUserClaim, OrganUserRole, OrganUserLogin, OrganUserToken, OrganRoleClaim>,
         IOrganUserStore<OrganIdentityUser, OrganIdentityUserExtendInfo, OrganUserLogin, long>
     {
-        private async Task<int> _forceAddUserExtends(IEnumerable<OrganIdentityUserExtendInfo> entities,
+        private async Task<int> InsertUserExtends(IEnumerable<OrganIdentityUserExtendInfo> entities,
             CancellationToken cancellationToken = default)
         {
             await Context.Set<OrganIdentityUserExtendInfo>().AddRangeAsync(entities, cancellationToken);
@@ -54,7 +54,7 @@ namespace DRALAVAN.Lib.Identity.Organ.Service
                 _logger.LogDebug($"ADD_USER_ORGAN>CANCEL_DEFAULT_USER_ORGAN→userId:{userOrgan.UserId}");
                 // Runs after the Add and before the save, so the old default and the new row are
                 // written by the same SaveChanges.
-                await _cancelCurrentDefaultOrgan(userOrgan.UserId, cancellationToken);
+                await CancelCurrentDefaultOrgan(userOrgan.UserId, cancellationToken);
                 await Context.SaveChangesAsync(cancellationToken);
 
                 // When the caller passed a transaction, the caller commits it; this method only
@@ -139,7 +139,7 @@ namespace DRALAVAN.Lib.Identity.Organ.Service
                     // remaining rows.
                     if (resetDefault)
                     {
-                        await _setLastOrganAsDefault(userId);
+                        await SetLastOrganAsDefault(userId);
                         await Context.SaveChangesAsync();
                     }
                 }
@@ -214,7 +214,7 @@ namespace DRALAVAN.Lib.Identity.Organ.Service
 
                     if (resetDefault)
                     {
-                        await _setLastOrganAsDefault(userId);
+                        await SetLastOrganAsDefault(userId);
                     }
 
                     // One save covers the removal and the default handover, so they land together.

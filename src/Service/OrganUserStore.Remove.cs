@@ -109,7 +109,7 @@ public partial class OrganUserStore : UserStore<OrganIdentityUser, OrganRole, Or
 
                 if (lastDefault)
                 {
-                    await this._setLastOrganAsDefault(userid);
+                    await this.SetLastOrganAsDefault(userid);
                     await this.Context.SaveChangesAsync();
                 }
             }

@@ -31,7 +31,7 @@ namespace DRALAVAN.Lib.Identity.Organ.Service
         /// matching uses ExtValueAppend and only ExtValue is rewritten. Returns the affected row
         /// count reported by the upsert.
         /// </summary>
-        private async Task<int> _mergeUserExtends(IEnumerable<OrganIdentityUserExtendInfo> entities, bool matchExtTypeOnly = false, bool matchExtValueForSecondMatch = false, CancellationToken cancellationToken = default)
+        private async Task<int> UpsertUserExtends(IEnumerable<OrganIdentityUserExtendInfo> entities, bool matchExtTypeOnly = false, bool matchExtValueForSecondMatch = false, CancellationToken cancellationToken = default)
         {
             cancellationToken.ThrowIfCancellationRequested();
             ThrowIfDisposed();

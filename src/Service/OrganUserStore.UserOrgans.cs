@@ -45,7 +45,7 @@ namespace DRALAVAN.Lib.Identity.Organ.Service
             {
                 // The handler only changes tracked entities; nothing reaches the database until
                 // SaveChangesAsync runs inside the transaction.
-                await this._changeDefaultOrganHandler(organId, userId, cancellationToken);
+                await this.ChangeDefaultOrganHandler(organId, userId, cancellationToken);
 
                 await this.Context.SaveChangesAsync();
 

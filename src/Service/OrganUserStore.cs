@@ -195,11 +195,11 @@ public partial class OrganUserStore
         // every entry.
         if (!forceInsert)
         {
-            ret = await _mergeUserExtends(problocks, matchExtTypeOnlyOnMerge, matchExtValueForSecondMatch, cancellationToken);
+            ret = await UpsertUserExtends(problocks, matchExtTypeOnlyOnMerge, matchExtValueForSecondMatch, cancellationToken);
         }
         else
         {
-            ret = await _forceAddUserExtends(problocks, cancellationToken);
+            ret = await InsertUserExtends(problocks, cancellationToken);
         }
         return ret;
     }
@@ -215,11 +215,11 @@ public partial class OrganUserStore
         var ret = 0;
         if (!forceInsert)
         {
-            ret =  await _mergeUserExtends(data, matchExtTypeOnlyOnMerge, matchExtValueForSecondMatch, cancellationToken);
+            ret =  await UpsertUserExtends(data, matchExtTypeOnlyOnMerge, matchExtValueForSecondMatch, cancellationToken);
         }
         else
         {
-            ret =  await _forceAddUserExtends(data, cancellationToken);
+            ret =  await InsertUserExtends(data, cancellationToken);
         }
         return ret;
     }
