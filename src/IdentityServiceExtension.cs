@@ -71,21 +71,20 @@ namespace DRALAVAN.Lib.Identity.Organ
                 options.AddInterceptors(new AuditSaveChangesInterceptor());
             });
 
-            var _wechatAuthenticationScheme = "WeChat";
+            var wechatAuthenticationScheme = "WeChat";
             // The state-data cache is registered only for the non-V2 provider, which sets
             // UseCachedStateDataFormat below; its three names must match the scheme names built
             // from "WeChat".
             if (!identityOption.UseWechatProviderV2)
             {
-                services.AddWechatStateDataFormatterCache([$"{_wechatAuthenticationScheme}Web", $"{_wechatAuthenticationScheme}Internal", _wechatAuthenticationScheme]);
+                services.AddWechatStateDataFormatterCache([$"{wechatAuthenticationScheme}Web", $"{wechatAuthenticationScheme}Internal", wechatAuthenticationScheme]);
             }
             var authenticationBuilder = services.AddAuthentication();
             // Both branches register the same scheme name, "WeChatInternal", so the
             // "OrganAuthorize" policy below works whichever provider is chosen.
             if (identityOption.UseWechatProviderV2)
             {
-                _wechatAuthenticationScheme = "WeChat";
-                authenticationBuilder.AddWeixin(_wechatAuthenticationScheme + "Internal", "微信内置", wechatOptions =>
+                authenticationBuilder.AddWeixin(wechatAuthenticationScheme + "Internal", "微信内置", wechatOptions =>
                 {
                     wechatOptions.CallbackPath = configuration["WeChat-internal:CallbackPath"];
                     wechatOptions.ClientId = configuration["WeChat-internal:AppId"]!;
@@ -123,7 +122,7 @@ namespace DRALAVAN.Lib.Identity.Organ
             }
             else
             {
-                authenticationBuilder.AddWeChat<long, OrganIdentityUser>(_wechatAuthenticationScheme + "Internal", "微信内置", wechatOptions =>
+                authenticationBuilder.AddWeChat<long, OrganIdentityUser>(wechatAuthenticationScheme + "Internal", "微信内置", wechatOptions =>
                 {
                     wechatOptions.CallbackPath = configuration["WeChat-internal:CallbackPath"];
                     wechatOptions.CallbackUrl = configuration["WeChat-internal:CallbackUrl"]!;
@@ -216,13 +215,13 @@ namespace DRALAVAN.Lib.Identity.Organ
             {
                 // The policy accepts the application cookie, the external cookie, and both WeChat
                 // schemes; "WeChatWeb" is listed but not registered in this method.
-                options.AddPolicy("OrganAuthorize", builer =>
+                options.AddPolicy("OrganAuthorize", builder =>
                 {
-                    builer.AuthenticationSchemes.Add(IdentityConstants.ApplicationScheme);
-                    builer.AuthenticationSchemes.Add(IdentityConstants.ExternalScheme);
-                    builer.AuthenticationSchemes.Add($"{_wechatAuthenticationScheme}Web");
-                    builer.AuthenticationSchemes.Add($"{_wechatAuthenticationScheme}Internal");
-                    builer.RequireAuthenticatedUser();
+                    builder.AuthenticationSchemes.Add(IdentityConstants.ApplicationScheme);
+                    builder.AuthenticationSchemes.Add(IdentityConstants.ExternalScheme);
+                    builder.AuthenticationSchemes.Add($"{wechatAuthenticationScheme}Web");
+                    builder.AuthenticationSchemes.Add($"{wechatAuthenticationScheme}Internal");
+                    builder.RequireAuthenticatedUser();
                 });
             });
             services.Configure<IdentityOptions>(options =>
@@ -343,16 +342,16 @@ namespace DRALAVAN.Lib.Identity.Organ
         /// </summary>
         static string AddRequestParameter(string key, string defaultValue, ref RedirectContext<CookieAuthenticationOptions> context, ref string redirectUri)
         {
-            var start = context.RedirectUri.Contains("?") ? "&" : "?";
-            string p = context.Request.Query[key].ToString();
-            if (string.IsNullOrEmpty(p))
+            var separator = context.RedirectUri.Contains("?") ? "&" : "?";
+            string value = context.Request.Query[key].ToString();
+            if (string.IsNullOrEmpty(value))
             {
-                p = defaultValue;
+                value = defaultValue;
             }
 
             // Key and value go in without URL encoding, so a value holding "&" or "=" adds extra
             // parameters.
-            redirectUri = $"{redirectUri}{start}{key}={p}";
+            redirectUri = $"{redirectUri}{separator}{key}={value}";
             return redirectUri;
         }
     }

@@ -45,24 +45,24 @@ public class OrganClass : BaseEntity<long>,  IStatusfulEntity<ClassStatus>, ICre
         get {
             // ClassNameSequence needs at least four comma-separated names, since the index below
             // can reach 3.
-            var arr = ClassNameSequence.Split(',');
+            var gradeNames = ClassNameSequence.Split(',');
             //根据年限差计算添加多少年级
             var offset = DateTime.Now.Year - InitYear;
             // If InitYear lies in the future, the class is treated as just enrolled.
             if (offset < 0) offset = 0;
             // Example: Junior (2) enrolled two years ago gives 2 + 2 - 1 = 3, the fourth name ("大"
             // by default).
-            var seqindex = (int)InitAgeRange + offset -1;
+            var gradeIndex = (int)InitAgeRange + offset -1;
             // Nursery (0) with offset 0 gives -1, so it shares the first name with Care.
-            if (seqindex < 0) seqindex = 0;
-            if (seqindex > 3)
+            if (gradeIndex < 0) gradeIndex = 0;
+            if (gradeIndex > 3)
             {
-                seqindex = 3; //永远不能超过  【托、小、中、大】 四个年级  班级名称序列 长度是 4
+                gradeIndex = 3; //永远不能超过  【托、小、中、大】 四个年级  班级名称序列 长度是 4
             }
-            var str = arr[seqindex];
+            var gradeName = gradeNames[gradeIndex];
             // A null ShowClassAgeStr counts as true, so the grade name shows unless it is
             // explicitly false.
-            return ClassNamePrefix + (ShowClassAgeStr ?? true? str : "") + ClassNumber + "班"; 
+            return ClassNamePrefix + (ShowClassAgeStr ?? true? gradeName : "") + ClassNumber + "班"; 
         }
     }
     #region 根据入学年始末年份计算年级

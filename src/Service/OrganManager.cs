@@ -24,9 +24,9 @@ namespace DRALAVAN.Lib.Identity.Organ.Service
 	public class OrganManager : IOrganManager
 	{
 		private readonly IUnitOfWork<OrganDbContext> _db;
-		public OrganManager( IUnitOfWork<OrganDbContext> organdb )
+		public OrganManager( IUnitOfWork<OrganDbContext> unitOfWork )
 		{
-			_db = organdb;
+			_db = unitOfWork;
 		}
 
 		public OrganDbContext Context => _db.DbContext;
@@ -228,8 +228,8 @@ namespace DRALAVAN.Lib.Identity.Organ.Service
 			IQueryable<OrganClass> classes = Context.Set<OrganClass>().AsNoTracking();
 
 			//	联合查询
-			var query = children.GroupJoin(classes, child => child.ClassId, cls => cls.Id, (child, rsGroup) => new { child, rsGroup })
-				.SelectMany(h => h.rsGroup.DefaultIfEmpty(), (h, cls) => new { h.child, classInfo = cls })
+			var query = children.GroupJoin(classes, child => child.ClassId, cls => cls.Id, (child, classGroup) => new { child, classGroup })
+				.SelectMany(h => h.classGroup.DefaultIfEmpty(), (h, cls) => new { h.child, classInfo = cls })
 				.Select(x => new ChildBaseDto
 				{
 					//  基础
@@ -245,8 +245,8 @@ namespace DRALAVAN.Lib.Identity.Organ.Service
 					Status = x.child.Status
 				});
 
-			ChildBaseDto? rs = await query.FirstOrDefaultAsync();
-			return rs;
+			ChildBaseDto? result = await query.FirstOrDefaultAsync();
+			return result;
 		}
 
 		/// <summary>
@@ -285,8 +285,8 @@ namespace DRALAVAN.Lib.Identity.Organ.Service
 			IQueryable<OrganClass> classes = Context.Set<OrganClass>().Where(x => x.Id == classId).AsNoTracking();
 
 			//	联合查询
-			var query = children.GroupJoin(classes, child => child.ClassId, cls => cls.Id, (child, rsGroup) => new { child, rsGroup })
-				.SelectMany(h => h.rsGroup.DefaultIfEmpty(), (h, cls) => new { h.child, classInfo = cls })
+			var query = children.GroupJoin(classes, child => child.ClassId, cls => cls.Id, (child, classGroup) => new { child, classGroup })
+				.SelectMany(h => h.classGroup.DefaultIfEmpty(), (h, cls) => new { h.child, classInfo = cls })
 				.OrderByDescending(x => x.child.CreatedUTCTime)
 				.Select(x => new ChildBaseDto
 				{
@@ -305,8 +305,8 @@ namespace DRALAVAN.Lib.Identity.Organ.Service
 
 			// pageIndex is 1-based for callers, while ToPagedListAsync takes a 0-based index. For
 			// example, page 1 with size 5000 reads rows 0 to 4999.
-			IPagedList<ChildBaseDto> rs = await query.ToPagedListAsync(pageIndex - 1, pageSize);
-			return rs;
+			IPagedList<ChildBaseDto> result = await query.ToPagedListAsync(pageIndex - 1, pageSize);
+			return result;
 		}
 
 		/// <summary>
@@ -344,11 +344,11 @@ namespace DRALAVAN.Lib.Identity.Organ.Service
 			IQueryable<OrganChild> children = Context.Set<OrganChild>().Where(predicate).AsNoTracking();
 			// Joining only this organisation's classes gives the same names as a full join,
 			// because the predicate already keeps only children in those classes.
-			IQueryable<OrganClass> cCS = Context.Set<OrganClass>().Where(x => x.OrganId == organId).AsNoTracking();
+			IQueryable<OrganClass> organClasses = Context.Set<OrganClass>().Where(x => x.OrganId == organId).AsNoTracking();
 
 			//	联合查询
-			var query = children.GroupJoin(cCS, child => child.ClassId, cls => cls.Id, (child, rsGroup) => new { child, rsGroup })
-				.SelectMany(h => h.rsGroup.DefaultIfEmpty(), (h, cls) => new { h.child, classInfo = cls })
+			var query = children.GroupJoin(organClasses, child => child.ClassId, cls => cls.Id, (child, classGroup) => new { child, classGroup })
+				.SelectMany(h => h.classGroup.DefaultIfEmpty(), (h, cls) => new { h.child, classInfo = cls })
 				.OrderByDescending(x => x.child.CreatedUTCTime)
 				.Select(x => new ChildBaseDto
 				{
@@ -365,8 +365,8 @@ namespace DRALAVAN.Lib.Identity.Organ.Service
 					Status = x.child.Status
 				});
 
-			IPagedList<ChildBaseDto> rs = await query.ToPagedListAsync(pageIndex - 1, pageSize);
-			return rs;
+			IPagedList<ChildBaseDto> result = await query.ToPagedListAsync(pageIndex - 1, pageSize);
+			return result;
 		}
 
 
@@ -382,11 +382,11 @@ namespace DRALAVAN.Lib.Identity.Organ.Service
 			// A null filter returns every child, and the whole result is loaded at once with no
 			// paging.
 			IQueryable<OrganChild> children = Context.Set<OrganChild>().Where(predicate).AsNoTracking();
-            IQueryable<OrganClass> cCS = Context.Set<OrganClass>().AsNoTracking();
+            IQueryable<OrganClass> classes = Context.Set<OrganClass>().AsNoTracking();
 
 			//	联合查询
-			var query = children.GroupJoin(cCS, child => child.ClassId, cls => cls.Id, (child, rsGroup) => new { child, rsGroup })
-				.SelectMany(h => h.rsGroup.DefaultIfEmpty(), (h, cls) => new { h.child, classInfo = cls })
+			var query = children.GroupJoin(classes, child => child.ClassId, cls => cls.Id, (child, classGroup) => new { child, classGroup })
+				.SelectMany(h => h.classGroup.DefaultIfEmpty(), (h, cls) => new { h.child, classInfo = cls })
 				.OrderByDescending(x => x.child.CreatedUTCTime)
 				.Select(x => new ChildBaseDto
 				{
@@ -403,8 +403,8 @@ namespace DRALAVAN.Lib.Identity.Organ.Service
 					Status = x.child.Status
 				});
 
-			var rs = await query.ToListAsync();
-			return rs;
+			var result = await query.ToListAsync();
+			return result;
 		}
 
 		#endregion   // 儿童
@@ -707,8 +707,8 @@ namespace DRALAVAN.Lib.Identity.Organ.Service
 				// expression and must be reassigned to take effect.
 				predicate = predicate.And(x => EF.Functions.Like(x.Name, $"%{keyword}%") || EF.Functions.Like(x.UserName, $"%{keyword}%"));
 			}
-			var query = _db.GetRepository< OrganInfo >(false);
-			var data = await query.GetPagedListAsync(
+			var repository = _db.GetRepository< OrganInfo >(false);
+			var data = await repository.GetPagedListAsync(
 				selector: x =>
 				new OrganBaseDto
 				{
@@ -765,8 +765,8 @@ namespace DRALAVAN.Lib.Identity.Organ.Service
 			{
 				predicate = predicate.And(x => filter.Contains(x.Id));
 			}
-			var query = _db.GetRepository< OrganInfo >(false);
-			var data = await query.GetPagedListAsync(
+			var repository = _db.GetRepository< OrganInfo >(false);
+			var data = await repository.GetPagedListAsync(
 				selector: x =>
 				new OrganBaseDto
 				{

@@ -61,14 +61,14 @@ public partial class OrganUserStore : UserStore<OrganIdentityUser, OrganRole, Or
         ThrowIfDisposed();
         // True means the caller supplied the transaction and owns its commit; this method then
         // only enlists in it.
-        var beginTransaction = false;
+        var useSharedTransaction = false;
 
         try
         {
             if (dbTransaction is not null)
             {
                 dbTransaction = this.Context.Database.UseTransaction(dbTransaction.GetDbTransaction());
-                beginTransaction = true;
+                useSharedTransaction = true;
             }
             else
             {
@@ -115,7 +115,7 @@ public partial class OrganUserStore : UserStore<OrganIdentityUser, OrganRole, Or
             }
 
             // A transaction the caller supplied is left open for the caller to commit.
-            if (!beginTransaction)
+            if (!useSharedTransaction)
             {
                 dbTransaction!.Commit();
             }
@@ -129,7 +129,7 @@ public partial class OrganUserStore : UserStore<OrganIdentityUser, OrganRole, Or
         }
         finally
         {
-            if (!beginTransaction)
+            if (!useSharedTransaction)
             {
                 dbTransaction?.Dispose();
             }

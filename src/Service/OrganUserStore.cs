@@ -163,21 +163,21 @@ public partial class OrganUserStore
         ThrowIfDisposed();
         // Select is deferred, so each enumeration by the merge or insert helper builds fresh
         // entity instances.
-        var problocks = data.Select(s =>
+        var extendInfos = data.Select(s =>
         {
-            var val = s.Value;
-            var ext = val;
-            var app = "";
+            var value = s.Value;
+            var extValue = value;
+            var extValueAppend = "";
             if (useValueSpliter)
             {
                 // Only the first two pieces are kept: with "|", "a|b|c" gives ExtValue "a" and
                 // ExtValueAppend "b". A value with no separator stays whole and gets an empty
                 // ExtValueAppend.
-                var spl = val.Split(valueSpliter);
-                if (spl.Length > 1)
+                var parts = value.Split(valueSpliter);
+                if (parts.Length > 1)
                 {
-                    ext = spl[0];
-                    app = spl[1];
+                    extValue = parts[0];
+                    extValueAppend = parts[1];
                 }
             }
 
@@ -185,8 +185,8 @@ public partial class OrganUserStore
             return new OrganIdentityUserExtendInfo()
             {
                 ExtType = s.Key,
-                ExtValue = ext,
-                ExtValueAppend = app,
+                ExtValue = extValue,
+                ExtValueAppend = extValueAppend,
                 UserId = userId
             };
         });
@@ -195,11 +195,11 @@ public partial class OrganUserStore
         // every entry.
         if (!forceInsert)
         {
-            ret = await UpsertUserExtends(problocks, matchExtTypeOnlyOnMerge, matchExtValueForSecondMatch, cancellationToken);
+            ret = await UpsertUserExtends(extendInfos, matchExtTypeOnlyOnMerge, matchExtValueForSecondMatch, cancellationToken);
         }
         else
         {
-            ret = await InsertUserExtends(problocks, cancellationToken);
+            ret = await InsertUserExtends(extendInfos, cancellationToken);
         }
         return ret;
     }
