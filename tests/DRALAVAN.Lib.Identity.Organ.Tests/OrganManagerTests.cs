@@ -14,7 +14,7 @@ public class OrganManagerFixture : OrganHost
 }
 
 /// <summary>
-/// Jobs 9 to 13 through IOrganManager, each call in a request scope of its own.
+/// Classes, children and organisations through IOrganManager, each call in a request scope of its own.
 /// </summary>
 public class OrganManagerTests : IClassFixture<OrganManagerFixture>
 {

@@ -17,7 +17,8 @@ public class OrganUserManagerFixture : OrganHost
 }
 
 /// <summary>
-/// Jobs 14 to 19 through OrganUserManager, each call in a request scope of its own.
+/// Users, their extend info, memberships and logins through OrganUserManager, each call in a
+/// request scope of its own.
 /// </summary>
 public class OrganUserManagerTests : IClassFixture<OrganUserManagerFixture>
 {

@@ -88,7 +88,7 @@ public class WebHostV2Fixture : OrganHost
 }
 
 /// <summary>
-/// Jobs 2 to 4 and 7 to 8 in a web host.
+/// Login redirect, WeChat and JWT schemes, sign-in and claims in a web host.
 /// </summary>
 public class WebHostTests : IClassFixture<WebHostFixture>, IClassFixture<WebHostV2Fixture>
 {
