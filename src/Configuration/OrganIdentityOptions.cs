@@ -100,7 +100,7 @@ namespace DRALAVAN.Lib.Identity.Organ.Configuration
         /// <summary>
         /// JWT身份访问过期时间，单位：秒。
         /// </summary>
-        public long JwtExpiresInSeconds { get; set; } = 7200;
+        public long JwtExpiresInSeconds { get; set; } = OrganIdentityConsts.DefaultJwtTokenExpiresIn;
 
 
         /// <summary>

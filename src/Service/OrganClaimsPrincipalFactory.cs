@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Security.Claims;
 using System.Threading.Tasks;
+using DRALAVAN.Lib.Identity.Organ.Configuration;
 using DRALAVAN.Lib.Identity.Organ.Entity;
 
 
@@ -27,11 +28,11 @@ public class OrganClaimsPrincipalFactory : UserClaimsPrincipalFactory<OrganIdent
     {
         ClaimsIdentity identity = await base.GenerateClaimsAsync(user);
 
-        var idhash = user.OrganTenantId;
+        var tenantId = user.OrganTenantId;
         //添加身份角色
-        var x = await this._userManager.GetRolesAsync(user);
+        var roles = await this._userManager.GetRolesAsync(user);
 
-        var roleClaims = x.Select(x => new Claim(this._identityOptions.ClaimsIdentity.RoleClaimType, x));
+        var roleClaims = roles.Select(x => new Claim(this._identityOptions.ClaimsIdentity.RoleClaimType, x));
         // The base factory has added the user's roles already; only missing ones are added here.
         identity.AddClaims(roleClaims.Where(c => !identity.HasClaim(c.Type, c.Value)));
 
@@ -39,15 +40,15 @@ public class OrganClaimsPrincipalFactory : UserClaimsPrincipalFactory<OrganIdent
         if (UserManager is OrganUserManager um)
         {
             //添加当前部门GroupId
-            var r = await um.GetDefaultOrganByUser(user.Id);
-            var organIdClaim = r.OrganId;
+            var defaultOrgan = await um.GetDefaultOrganByUser(user.Id);
+            var organId = defaultOrgan.OrganId;
             // Claim values cannot be null, so missing names fall back to empty strings.
-            var displayNameClaim = r.DisplayName ?? string.Empty;
-            var positionIdClaim = r.RoleName ?? string.Empty;
+            var displayName = defaultOrgan.DisplayName ?? string.Empty;
+            var roleName = defaultOrgan.RoleName ?? string.Empty;
 
-            identity.AddClaim(new Claim("APP_DEFAULT_ORGAN", $"{organIdClaim}"));
-            identity.AddClaim(new Claim("APP_DEFAULT_ORGAN_NAME", displayNameClaim));
-            identity.AddClaim(new Claim("urn:organ:role", positionIdClaim));
+            identity.AddClaim(new Claim(OrganIdentityConsts.IdentityUserDefaultOrganClaim, $"{organId}"));
+            identity.AddClaim(new Claim(OrganIdentityConsts.IdentityUserDefaultOrganNameClaim, displayName));
+            identity.AddClaim(new Claim("urn:organ:role", roleName));
 
             var extends = await um.GetExtendInfo(user.Id);
             if (extends != null)
@@ -56,7 +57,7 @@ public class OrganClaimsPrincipalFactory : UserClaimsPrincipalFactory<OrganIdent
                 var scope = extends.FirstOrDefault(x => x.ExtType == "scope");
                 if (scope != null && !string.IsNullOrEmpty(scope.ExtValue))
                 {
-                    identity.AddClaim(new Claim("scope", scope.ExtValue));
+                    identity.AddClaim(new Claim(OrganIdentityConsts.IdentityUserAppAuthorizeScopeClaim, scope.ExtValue));
                 }
                 //获取机构用户分级ID
                 var classIds = extends.Where(x => x.ExtType == "urn:dralavan:identity:class")
@@ -74,9 +75,9 @@ public class OrganClaimsPrincipalFactory : UserClaimsPrincipalFactory<OrganIdent
         }
         var additionalClaims = new List<Claim>();
         // The tenant claim is added only when the user has a non-empty tenant id.
-        if (!string.IsNullOrEmpty(idhash))
+        if (!string.IsNullOrEmpty(tenantId))
         {
-            additionalClaims.Add(new Claim("APP_USER_TENANT", idhash));
+            additionalClaims.Add(new Claim(OrganIdentityConsts.IdentityTenantClaim, tenantId));
         }
 
         identity.AddClaims(additionalClaims);
