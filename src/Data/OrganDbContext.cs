@@ -135,24 +135,16 @@ public class OrganDbContext : DRALAVAN.Lib.Data.BaseDbContext
         
         if (EF.IsDesignTime)
         {
-            // Any provider other than SQL Server reaches the default branch, and only MySQL gets a
-            // default there; other providers get none.
-            switch (this.Database.IsSqlServer())
+            // Only SQL Server and MySQL get a default; other providers get none.
+            if (this.Database.IsSqlServer())
             {
-                case true:
-                    builder.Property(e => e.ShowClassAgeStr)
-                        .HasDefaultValueSql("(CONVERT([bit],(1),0))");
-                    break;
-                default:
-                {
-                    if (this.Database.IsMySql())
-                    {
-                        builder.Property(e => e.ShowClassAgeStr)
-                            .HasDefaultValueSql("(1)");
-                    }
-
-                    break;
-                }
+                builder.Property(e => e.ShowClassAgeStr)
+                    .HasDefaultValueSql("(CONVERT([bit],(1),0))");
+            }
+            else if (this.Database.IsMySql())
+            {
+                builder.Property(e => e.ShowClassAgeStr)
+                    .HasDefaultValueSql("(1)");
             }
         }
     }
@@ -213,22 +205,12 @@ public class OrganDbContext : DRALAVAN.Lib.Data.BaseDbContext
 
         if (EF.IsDesignTime)
         {
-            switch (this.Database.IsSqlServer())
+            if (this.Database.IsSqlServer())
             {
-                case true:
-                    // Sequential GUIDs give ascending key values on SQL Server. On MySQL no
-                    // default is set, so Id has to be given a value before insert.
-                    builder.Property(e => e.Id)
-                        .HasDefaultValueSql("newsequentialid()");
-                    break;
-                default:
-                {
-                    if (this.Database.IsMySql())
-                    {
-                    }
-
-                    break;
-                }
+                // Sequential GUIDs give ascending key values on SQL Server. On MySQL no
+                // default is set, so Id has to be given a value before insert.
+                builder.Property(e => e.Id)
+                    .HasDefaultValueSql("newsequentialid()");
             }
         }
     }

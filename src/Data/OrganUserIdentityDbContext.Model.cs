@@ -216,7 +216,7 @@ namespace DRALAVAN.Lib.Identity.Organ.Data
                 .IsDatabaseView()
                 .BasedOn(typeof(OrganClassRef), databaseName: "DRALAVANCreativeSpace")
                 ;
-            builder.HasKey(x => x.Id); ;
+            builder.HasKey(x => x.Id);
         }
         private void ConfigureOrganInfo(
             EntityTypeBuilder<OrganInfo> builder)

@@ -241,9 +241,6 @@ namespace DRALAVAN.Lib.Identity.Organ.Service
                     // message, and nothing is added or expired.
                     throw new ArgumentException("用户所在机构或要设置的岗位不存在");
                 }
-
-                dbContext = null;
-                roleToSet = null;
             }
             catch (Exception exc)
             {
@@ -257,7 +254,6 @@ namespace DRALAVAN.Lib.Identity.Organ.Service
         public async Task<IdentityResult> AddAppUserLoginAsync(OrganIdentityUser user, OrganUserLogin login)
         {
             ThrowIfDisposed();
-            var loginStore = _appUserStore;
             if (login == null)
             {
                 throw new ArgumentNullException(nameof(login));
@@ -277,17 +273,16 @@ namespace DRALAVAN.Lib.Identity.Organ.Service
 
             // The login is added first and then the user is updated through the base manager,
             // which runs the user validators and saves.
-            await loginStore.AddAppUserLogin(user, login, CancellationToken);
+            await _appUserStore.AddAppUserLogin(user, login, CancellationToken);
             return await UpdateUserAsync(user);
         }
 
         public async Task<IList<OrganUserLogin>> GetAppLoginsAsync(OrganIdentityUser user)
         {
             ThrowIfDisposed();
-            var store = _appUserStore;
             return user == null
                 ? throw new ArgumentNullException(nameof(user))
-                : await store.GetAppLoginAsync(user, CancellationToken);
+                : await _appUserStore.GetAppLoginAsync(user, CancellationToken);
         }
 
         public async Task UpdateProviderAlterKeyByUser(long userId, string provider, string alterKey,

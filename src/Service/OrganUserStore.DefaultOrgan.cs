@@ -172,12 +172,11 @@ namespace DRALAVAN.Lib.Identity.Organ.Service {
         #endregion
 
         protected override OrganUserRole CreateUserRole(OrganIdentityUser user, OrganRole role) {
-            var res = new OrganUserRole() {
+            return new OrganUserRole() {
                 UserId = user.Id,
                 RoleId = role.Id,
                 Status = DRALAVAN.Lib.Data.Consts.DefaultStatus.Normal
             };
-            return res;
         }
         #region 机构用户查询相关代码
 

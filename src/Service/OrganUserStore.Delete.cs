@@ -48,7 +48,7 @@ namespace DRALAVAN.Lib.Identity.Organ.Service{
             cancellationToken.ThrowIfCancellationRequested();
             ThrowIfDisposed();
 
-            bool withCustTransaction = false;
+            bool useSharedTransaction = false;
             IDbContextTransaction dbTrans;
             if (dbTransaction != null)
             {
@@ -56,7 +56,7 @@ namespace DRALAVAN.Lib.Identity.Organ.Service{
                 // Joins the caller's transaction so this delete commits or rolls back together
                 // with the caller's other work. The caller then owns the commit.
                 dbTrans = Context.Database.UseTransaction(dbTransaction.GetDbTransaction());
-                withCustTransaction = true;
+                useSharedTransaction = true;
                 #endregion
             }
             else
@@ -114,7 +114,7 @@ namespace DRALAVAN.Lib.Identity.Organ.Service{
                 }
                 // A transaction passed in by the caller is left open here for the caller to
                 // commit.
-                if (!withCustTransaction)
+                if (!useSharedTransaction)
                 {
                     #region 非外部传入的数据库事务，保存后进行提交
                     dbTrans.Commit();
@@ -131,7 +131,7 @@ namespace DRALAVAN.Lib.Identity.Organ.Service{
             }
             finally
             {
-                if (!withCustTransaction)
+                if (!useSharedTransaction)
                 {
                     dbTrans.Dispose();
                 }
@@ -142,27 +142,17 @@ namespace DRALAVAN.Lib.Identity.Organ.Service{
         {
             cancellationToken.ThrowIfCancellationRequested();
             ThrowIfDisposed();
-            #pragma warning disable CS0162 // 检测到无法访问的代码
-            if (typeof(OrganIdentityUser).IsAssignableFrom(typeof(OrganIdentityUser)))
-            {
-                // If the login is not found, the result is passed on unchanged.
-                var user = await GetUserByUserLogin(providerKey,provider, cancellationToken);
-                await NewChildAndPatchParentWechatAsync(user, provider, alterKey, dbTransaction, cancellationToken);
-            }
-            #pragma warning restore CS0162 // 检测到无法访问的代码
+            // If the login is not found, the result is passed on unchanged.
+            var user = await GetUserByUserLogin(providerKey,provider, cancellationToken);
+            await NewChildAndPatchParentWechatAsync(user, provider, alterKey, dbTransaction, cancellationToken);
         }
         async Task UpdateProviderAlterKeyByUserId(long userId, string provider, string alterKey, CancellationToken cancellationToken, IDbContextTransaction? dbTransaction)
         {
             cancellationToken.ThrowIfCancellationRequested();
             ThrowIfDisposed();
-            #pragma warning disable CS0162 // 检测到无法访问的代码
-            if (typeof(OrganIdentityUser).IsAssignableFrom(typeof(OrganIdentityUser)))
-            {
-                // If no user has this id, user is null and is passed on unchanged.
-                var user = await Users.FirstOrDefaultAsync(u => u.Id.Equals(userId), default);
-                await NewChildAndPatchParentWechatAsync(user, provider, alterKey, dbTransaction, cancellationToken);
-            }
-            #pragma warning restore CS0162 // 检测到无法访问的代码
+            // If no user has this id, user is null and is passed on unchanged.
+            var user = await Users.FirstOrDefaultAsync(u => u.Id.Equals(userId), default);
+            await NewChildAndPatchParentWechatAsync(user, provider, alterKey, dbTransaction, cancellationToken);
         }
     }
 }

@@ -34,11 +34,9 @@ namespace DRALAVAN.Lib.Identity.Organ.Service
                 _logger.LogWarning($"[AppUserStore] {typeof(OrganUserLogin)} not implementing IWechatOpenUserLogin.Return null.");
                 return null;
             }
-            // The cast is inside an expression tree, so EF Core translates the property access to
-            // a column rather than running the cast; this works only because the interface check
-            // above passed. Each user-login pair counts separately, so one user with several
-            // matching logins still yields only the first row.
-            var byLoginQuery = UserLogins.Where(s => (s as IWechatOpenUserLogin).ProviderAlterKey.Equals(alterKey) && s.LoginProvider == provider);
+            // Each user-login pair counts separately, so one user with several matching logins
+            // still yields only the first row.
+            var byLoginQuery = UserLogins.Where(s => s.ProviderAlterKey.Equals(alterKey) && s.LoginProvider == provider);
             // No cancellation token is passed here, so cancellation is only checked before the
             // query starts.
             var usersWithLogin = await Users.Join(
@@ -98,9 +96,9 @@ namespace DRALAVAN.Lib.Identity.Organ.Service
             }
             // Equals on the translated column becomes an SQL equality, so a null unionId matches
             // no row rather than throwing.
-            var byLoginQuery = Users.Where(s=>(s as IWechatOpenUser).WechatUnionId.Equals( unionId));
-        
-            return await byLoginQuery.FirstOrDefaultAsync();
+            var byUnionIdQuery = Users.Where(s => s.WechatUnionId.Equals(unionId));
+
+            return await byUnionIdQuery.FirstOrDefaultAsync();
         }
 
         /// <summary>

@@ -71,35 +71,35 @@ public partial class OrganUserStore
 
         // This projection is lazy. It runs each time the helper enumerates it, and every pass
         // builds fresh entity objects. Each dictionary entry becomes one row for userId.
-        IEnumerable<OrganIdentityUserExtendInfo> filters = data.Select(s =>
+        IEnumerable<OrganIdentityUserExtendInfo> extendInfos = data.Select(s =>
         {
-            string v = s.Value;
-            string convertV = v;
-            string convertVa = "";
+            string value = s.Value;
+            string extValue = value;
+            string extValueAppend = "";
             if (useValueSpliter)
             {
                 // With separator "|", the value "a|b|c" gives ExtValue "a" and ExtValueAppend "b",
                 // and "c" is dropped. The value "a" gives ExtValue "a" and ExtValueAppend "".
-                string[] arveArr = v.Split(valueSpliter);
-                if (arveArr.Length > 1)
+                string[] parts = value.Split(valueSpliter);
+                if (parts.Length > 1)
                 {
-                    convertV = arveArr[0];
-                    convertVa = arveArr[1];
+                    extValue = parts[0];
+                    extValueAppend = parts[1];
                 }
             }
             return new OrganIdentityUserExtendInfo()
             {
                 ExtType = s.Key,
-                ExtValue = convertV,
-                ExtValueAppend = convertVa,
+                ExtValue = extValue,
+                ExtValueAppend = extValueAppend,
                 UserId = userId
             };
         });
         // With forceInsert set, the two match flags are ignored and every entry is inserted as-is.
         if (!forceInsert)
-            return await UpsertUserExtends(filters, matchExtTypeOnlyOnMerge, matchExtValueForSecondMatch, cancellationToken);
+            return await UpsertUserExtends(extendInfos, matchExtTypeOnlyOnMerge, matchExtValueForSecondMatch, cancellationToken);
         else
-            return await InsertUserExtends(filters, cancellationToken);
+            return await InsertUserExtends(extendInfos, cancellationToken);
     }
     /// <summary>
     /// 合并用户扩展信息
@@ -197,13 +197,10 @@ public partial class OrganUserStore
         cancellationToken.ThrowIfCancellationRequested();
         ThrowIfDisposed();
 
-        if (typeof(OrganIdentityUser) == typeof(OrganIdentityUser))
-        {
-            // The user is null when no row has this Id. It is passed on as-is to the shared update
-            // helper.
-            OrganIdentityUser? user = await Users.FirstOrDefaultAsync(u => u.Id.Equals(userId));
-            await NewChildAndPatchParentWechatAsync(user, provider, alterKey, dbTransaction, cancellationToken);
-        }
+        // The user is null when no row has this Id. It is passed on as-is to the shared update
+        // helper.
+        OrganIdentityUser? user = await Users.FirstOrDefaultAsync(u => u.Id.Equals(userId));
+        await NewChildAndPatchParentWechatAsync(user, provider, alterKey, dbTransaction, cancellationToken);
     }
     #endregion
     #region UpdateProviderAlterKeyByExternalLogin(根据指定登录名过程修改用户授权属性值方法过程)
@@ -216,13 +213,10 @@ public partial class OrganUserStore
         cancellationToken.ThrowIfCancellationRequested();
         ThrowIfDisposed();
 
-        if (typeof(OrganIdentityUser) == typeof(OrganIdentityUser))
-        {
-            // The user is looked up through the login matching providerKey and provider. The same
-            // provider name is then used for the update.
-            OrganIdentityUser user = await GetUserByUserLogin(providerKey, provider, cancellationToken);
-            await NewChildAndPatchParentWechatAsync(user, provider, alterKey, dbTransaction, cancellationToken);
-        }
+        // The user is looked up through the login matching providerKey and provider. The same
+        // provider name is then used for the update.
+        OrganIdentityUser user = await GetUserByUserLogin(providerKey, provider, cancellationToken);
+        await NewChildAndPatchParentWechatAsync(user, provider, alterKey, dbTransaction, cancellationToken);
     }
     #endregion
     #region GetOrganQueryable(获取指定机构查询对象)

@@ -23,7 +23,7 @@ using System.Linq.Expressions;
 
 namespace DRALAVAN.Lib.Identity.Organ.Service
 {
-    public partial class OrganUserStore : UserStore<OrganIdentityUser, OrganRole, OrganUserIdentityDbContext, long, OrganUserClaim, OrganUserRole, OrganUserLogin, OrganUserToken, OrganRoleClaim>, IOrganUserStore<OrganIdentityUser, OrganIdentityUserExtendInfo, OrganUserLogin, Int64>
+    public partial class OrganUserStore : UserStore<OrganIdentityUser, OrganRole, OrganUserIdentityDbContext, long, OrganUserClaim, OrganUserRole, OrganUserLogin, OrganUserToken, OrganRoleClaim>, IOrganUserStore<OrganIdentityUser, OrganIdentityUserExtendInfo, OrganUserLogin, long>
     {
         /// <summary>
         /// Inserts or updates profile rows in one statement. Rows with no match are inserted.
@@ -87,14 +87,14 @@ namespace DRALAVAN.Lib.Identity.Organ.Service
             cancellationToken.ThrowIfCancellationRequested();
             ThrowIfDisposed();
 
-            bool usingOutTransaction = false;
+            bool useSharedTransaction = false;
             IDbContextTransaction transaction;
             if (dbTransaction != null)
             {
                 // Enlists this context in the caller's underlying transaction so these writes
                 // commit or roll back with the caller's work.
                 transaction = Context.Database.UseTransaction(dbTransaction.GetDbTransaction());
-                usingOutTransaction = true;
+                useSharedTransaction = true;
             }
             else
             {
@@ -107,26 +107,17 @@ namespace DRALAVAN.Lib.Identity.Organ.Service
                 #region 更新 家长用户信息
                 if (user != null)
                 {
-                    if (user is IWechatOpenUser user1)
-                    {
-                        user1.WechatUnionId = alterKey;
-                        // Marks only this column modified, so the update writes it even for an
-                        // entity attached without change tracking.
-                        Context.Entry<OrganIdentityUser>(user).Property(p => (p as IWechatOpenUser).WechatUnionId).IsModified = true;
-                    }
+                    user.WechatUnionId = alterKey;
+                    // Marks only this column modified, so the update writes it even for an
+                    // entity attached without change tracking.
+                    Context.Entry(user).Property(p => p.WechatUnionId).IsModified = true;
 
-                    if (typeof(OrganUserLogin).IsAssignableFrom(typeof(OrganUserLogin)))
+                    // Every login of this user for the given provider gets the same key.
+                    // Logins of other providers are left as is.
+                    foreach (var login in UserLogins.Where(s => s.UserId.Equals(user.Id) && s.LoginProvider == provider))
                     {
-                        // Every login of this user for the given provider gets the same key.
-                        // Logins of other providers are left as is.
-                        foreach (var s in UserLogins.Where(s => s.UserId.Equals(user.Id) && s.LoginProvider == provider))
-                        {
-                            if (s is IWechatOpenUserLogin s1)
-                            {
-                                s1.ProviderAlterKey = alterKey;
-                                Context.Entry<OrganUserLogin>(s).Property(p => (p as IWechatOpenUserLogin).ProviderAlterKey).IsModified = true;
-                            }
-                        }
+                        login.ProviderAlterKey = alterKey;
+                        Context.Entry(login).Property(p => p.ProviderAlterKey).IsModified = true;
                     }
                 }
 
@@ -136,7 +127,7 @@ namespace DRALAVAN.Lib.Identity.Organ.Service
                 await Context.SaveChangesAsync();
 
                 // An outer transaction is left open for its owner to commit.
-                if (usingOutTransaction == false)
+                if (!useSharedTransaction)
                 {
                     transaction.Commit();
                 }
@@ -152,7 +143,7 @@ namespace DRALAVAN.Lib.Identity.Organ.Service
             }
             finally
             {
-                if (usingOutTransaction == false)
+                if (!useSharedTransaction)
                 {
                     transaction.Dispose();
                 }

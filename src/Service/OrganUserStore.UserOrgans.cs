@@ -26,7 +26,7 @@ namespace DRALAVAN.Lib.Identity.Organ.Service
         {
             cancellationToken.ThrowIfCancellationRequested();
             ThrowIfDisposed();
-            var flag = false;
+            var useSharedTransaction = false;
             // Use the caller's transaction when one is passed; otherwise open a transaction that
             // this method owns and must commit, roll back and dispose itself.
             var transaction = dbTransaction ?? await this.Context.Database.BeginTransactionAsync(cancellationToken);
@@ -34,11 +34,10 @@ namespace DRALAVAN.Lib.Identity.Organ.Service
             {
                 // Enlist the context in the caller's transaction so the changes from the handler
                 // and SaveChangesAsync join it; the caller keeps control of commit and rollback.
-                await Microsoft.EntityFrameworkCore.RelationalDatabaseFacadeExtensions.UseTransactionAsync(this.Context.Database, dbTransaction.GetDbTransaction(), cancellationToken);
-                transaction = dbTransaction;
-                // A true flag means the transaction belongs to the caller, so the commit, rollback
-                // and dispose steps below are skipped.
-                flag = true;
+                await this.Context.Database.UseTransactionAsync(dbTransaction.GetDbTransaction(), cancellationToken);
+                // The transaction belongs to the caller, so the commit, rollback and dispose steps
+                // below are skipped.
+                useSharedTransaction = true;
             }
 
             try
@@ -51,7 +50,7 @@ namespace DRALAVAN.Lib.Identity.Organ.Service
 
                 // Commit only a transaction this method opened; a caller's transaction stays open
                 // so the caller can do more work in it.
-                if (!flag)
+                if (!useSharedTransaction)
                 {
                    await  transaction.CommitAsync(cancellationToken);
                 }
@@ -62,7 +61,7 @@ namespace DRALAVAN.Lib.Identity.Organ.Service
 
                 // Roll back only an owned transaction; with a caller's transaction, the exception
                 // reaches the caller, who decides whether to roll back.
-                if (!flag && transaction != null)
+                if (!useSharedTransaction && transaction != null)
                 {
                    await  transaction.RollbackAsync(cancellationToken);
                 }
@@ -76,7 +75,7 @@ namespace DRALAVAN.Lib.Identity.Organ.Service
             {
                 // Dispose only an owned transaction; disposing a caller's transaction would end it
                 // before the caller is done with it.
-                if (!flag && transaction != null)
+                if (!useSharedTransaction && transaction != null)
                 {
                    await transaction.DisposeAsync();
                 }
