@@ -173,7 +173,7 @@ namespace DRALAVAN.Lib.Identity.Organ.Service
 		/// <returns></returns>
 		public async Task ChangeChildStatus( ChangeChildStatusDto model )
 		{
-			var o = new OrganChild
+			var child = new OrganChild
 			{
 				Id = model.Id,
 				Status = model.Status,
@@ -183,7 +183,7 @@ namespace DRALAVAN.Lib.Identity.Organ.Service
 			// A stub entity carrying only the key and the changed values is attached. The
 			// repository is asked to update just Status and UpdatedUTCTime, so the row is not read
 			// first.
-			_db.GetRepository<OrganChild>(false).Update(o, "Status", "UpdatedUTCTime");
+			_db.GetRepository<OrganChild>(false).Update(child, "Status", "UpdatedUTCTime");
 
 			// When ApplyChanges is false the update stays tracked in the shared unit of work. A
 			// later SaveChanges by the caller writes it together with any other pending work.
@@ -197,13 +197,13 @@ namespace DRALAVAN.Lib.Identity.Organ.Service
 		{
 			foreach(Guid id in model.Ids)
 			{
-				var o = new OrganChild
+				var child = new OrganChild
 				{
                     Id = id,
 					Status = model.Status,
 					UpdatedUTCTime = DateTime.UtcNow
 				};
-                _db.GetRepository<OrganChild>(false).Update(o, "Status", "UpdatedUTCTime");
+                _db.GetRepository<OrganChild>(false).Update(child, "Status", "UpdatedUTCTime");
 			}
 
 			// All ids are staged first and saved in one SaveChanges call. An empty Ids list stages
